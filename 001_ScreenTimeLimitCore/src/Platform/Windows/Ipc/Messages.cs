@@ -1,0 +1,25 @@
+namespace ScreenTimeLimit.Core;
+
+public sealed record ChooseAccountResultMessage(bool Ok, string Reason, string AccountName);
+
+public sealed record ConnectResultMessage(bool Ok, string Reason);
+
+public sealed record HelloMessage(bool SessionActive, bool Locked);
+
+public sealed record SessionMessage(bool SessionActive, bool Locked);
+
+public sealed record ConnectMessage(string Code);
+
+public sealed record RetryMessage;
+
+public sealed record ConfirmationShownMessage;
+
+public sealed record UnlockRequestMessage(string Code);
+
+public sealed record UnlockResultMessage(UnlockStatus Status, int AttemptsLeft, long RetryAfterSeconds, int Minutes);
+
+public sealed record AccountsRequestMessage;
+
+public sealed record ChooseAccountMessage(string Sid);
+
+public sealed record DiagnosticsRequestMessage;

@@ -1,0 +1,7 @@
+namespace ScreenTimeLimit.Core;
+
+public enum EnforcementMode
+{
+    Monitor = 0,
+    Enforce = 1,
+}

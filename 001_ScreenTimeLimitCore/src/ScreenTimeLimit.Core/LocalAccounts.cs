@@ -1,0 +1,21 @@
+namespace ScreenTimeLimit.Core;
+
+// A local Windows account the user can sign into (Account Assistant): the API names the accounts
+// on the bracelet and forwards the PIN, the agent signs in (LogonUserW). Pure policy - which
+// accounts count (human, not the service accounts) and how they're named.
+public static class LocalAccounts
+{
+    public const int UfAccountDisable = 0x0002;
+    public const int UfNormalAccount = 0x0200;
+
+    // Well-known built-in account RIDs: Guest, DefaultAccount, WDAGUtilityAccount.
+    private static readonly HashSet<int> ServiceRids = [501, 503, 504];
+
+    /// Human account: active, not hidden from the sign-in screen, not a service account.
+    public static bool IsPersonAccount(int rid, int flags, bool hiddenFromSignIn = false) =>
+        !hiddenFromSignIn && (flags & UfNormalAccount) != 0 && (flags & UfAccountDisable) == 0 &&
+        !ServiceRids.Contains(rid);
+
+    public static string DisplayName(string userName, string? fullName) =>
+        string.IsNullOrWhiteSpace(fullName) ? userName : fullName.Trim();
+}

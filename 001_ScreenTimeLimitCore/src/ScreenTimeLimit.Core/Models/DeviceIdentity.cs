@@ -1,0 +1,6 @@
+using System;
+
+namespace ScreenTimeLimit.Core.Models;
+
+/// <summary>Result of device registration: stable identity + secret (device-payload.json).</summary>
+public sealed record DeviceIdentity(Guid DeviceId, string DeviceSecret, string? ChildName = null);

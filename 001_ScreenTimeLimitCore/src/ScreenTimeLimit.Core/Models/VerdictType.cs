@@ -1,0 +1,8 @@
+namespace ScreenTimeLimit.Core.Models;
+
+public enum VerdictType
+{
+    Allowed,
+    Warn,
+    Lock,
+}

@@ -1,0 +1,8 @@
+namespace ScreenTimeLimit.Core;
+
+public enum PairingStatus
+{
+    Unpaired,
+    Connecting,
+    Paired,
+}

@@ -1,0 +1,13 @@
+namespace ScreenTimeLimit.Core;
+
+/// <summary>
+/// Per-control color mapping (handoff.md): the
+/// traffic-light emoji convention is intentionally NOT reproduced.
+/// </summary>
+public enum StatusTone
+{
+    Positive,
+    Warning,
+    Negative,
+    Neutral,
+}

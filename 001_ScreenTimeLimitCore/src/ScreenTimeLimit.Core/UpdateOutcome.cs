@@ -1,0 +1,9 @@
+namespace ScreenTimeLimit.Core;
+
+public enum UpdateOutcome
+{
+    None,
+    Succeeded,
+    Failed,
+    Superseded,
+}

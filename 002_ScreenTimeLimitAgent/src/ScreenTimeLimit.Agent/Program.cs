@@ -1,0 +1,40 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using ScreenTimeLimit.Agent;
+using ScreenTimeLimit.Core;
+using Sentry.Extensions.Logging;
+
+var builder = Host.CreateApplicationBuilder(args);
+var section = builder.Configuration.GetSection(AgentOptions.Section);
+builder.Services.Configure<AgentOptions>(section);
+var stateDirectory = section[nameof(AgentOptions.StateDirectory)] ?? new AgentOptions().StateDirectory;
+
+builder.Services.AddHttpClient(RemoteApiClient.ClientName, (Action<HttpClient>)(c => c.Timeout = TimeSpan.FromMinutes(20)));
+builder.Services.AddHostedService<EnforcementService>();
+builder.Services.AddHostedService<NamedPipeServer>();
+builder.Services.AddHostedService<HeartbeatService>();
+builder.Services.AddSingleton<UnlockManager>();
+builder.Services.AddSingleton<AgentUpdateService>();
+builder.Services.AddHostedService<AgentUpdateLoopService>();
+builder.Services.AddSingleton<LogRingBuffer>();
+builder.Services.AddSingleton<AgentEventBridge>();
+
+builder.Services.AddWindowsService((Action<WindowsServiceLifetimeOptions>)(o => o.ServiceName = "ScreenTimeLimit.Agent"));
+
+// Crash reporting: errors are sent as events, warnings are kept as breadcrumbs.
+var installDirectory = AppContext.BaseDirectory;
+builder.Logging.AddSentry((Action<SentryLoggingOptions>)(o =>
+{
+    AgentErrorReporting.Configure(
+        o,
+        AgentErrorReporting.LoadDsn(installDirectory),
+        AgentErrorReporting.LoadEnvironment(installDirectory),
+        AppVersion.Current,
+        Path.Combine(stateDirectory, "sentry-cache"));
+    o.MinimumEventLevel = LogLevel.Error;
+    o.MinimumBreadcrumbLevel = LogLevel.Warning;
+}));
+
+var host = builder.Build();
+host.Run();

@@ -1,0 +1,275 @@
+namespace ScreenTimeLimit.Tray.Ui;
+
+using System.Runtime.Versioning;
+using ScreenTimeLimit.Core;
+using ScreenTimeLimit.Core.Models;
+
+/// <summary>
+/// A scripted <see cref="IUiBackend"/> for the developer simulation mode: the unlinked and linked scenarios
+/// without a user-space service or a server.
+/// </summary>
+[SupportedOSPlatform("windows")]
+internal sealed class SimBackend : IUiBackend
+{
+    public const string ValidCode = "K7P4MX";
+
+    public const string TakenSid = "S-1-5-21-77-77-77-1006";
+
+    public static readonly string[] ScenarioNames =
+    [
+        "starting", "first-install", "unlinked", "connecting", "choose-account", "choose-account-many",
+        "choose-account-empty", "choose-account-failed", "setup-complete", "home-a", "home-b", "home-c",
+        "home-d", "home-offline", "home-noname", "home-ru", "home-extra", "home-extra-locked", "diag-server",
+        "diag-internet", "diag-service", "diag-server-ru",
+    ];
+
+    public static readonly AccountOption[] SimAccounts =
+    [
+        new("S-1-5-21-77-77-77-1004", "Andrei", false),
+        new("S-1-5-21-77-77-77-1001", "Sam Carter", true),
+        new("S-1-5-21-77-77-77-1006", "Family", false),
+    ];
+
+    readonly DateTimeOffset _now;
+    string _scenario = "starting";
+
+    public SimBackend(DateTimeOffset now) => _now = now;
+
+    public List<string> Log { get; } = [];
+
+    public StateMessage? State { get; private set; }
+
+    public bool ServiceReachable { get; private set; } = true;
+
+    public event Action? Changed;
+
+    public void Load(string scenario)
+    {
+        _scenario = scenario;
+        ServiceReachable = scenario != "diag-service";
+        State = Build(scenario, _now);
+        Changed?.Invoke();
+    }
+
+    public async Task<ConnectResultMessage> ConnectAsync(string code)
+    {
+        Log.Add("connect:" + code);
+        await Task.Delay(150);
+        return code switch
+        {
+            ValidCode => Accept(),
+            "TOOMNY" => new ConnectResultMessage(false, "TOO_MANY_ATTEMPTS"),
+            "NETERR" => new ConnectResultMessage(false, "NETWORK_ERROR"),
+            _ => new ConnectResultMessage(false, "LINK_INVALID"),
+        };
+    }
+
+    public void Retry()
+    {
+        Log.Add("retry");
+        _ = Task.Run(async () =>
+        {
+            await Task.Delay(400);
+            if (State is { } current)
+            {
+                // pretend the service refreshed and re-pushed: a newer AsOf
+                State = current with { AsOf = current.AsOf.AddSeconds(1) };
+                Changed?.Invoke();
+            }
+        });
+    }
+
+    public void ConfirmationShown()
+    {
+        Log.Add("confirmationShown");
+        if (State is { } current)
+        {
+            State = current with { ConfirmationPending = false };
+            Changed?.Invoke();
+        }
+    }
+
+    public string CurrentUserSid => SimAccounts[0].Sid;
+
+    public async Task<AccountsMessage> RequestAccountsAsync()
+    {
+        Log.Add("accounts");
+        await Task.Delay(120);
+        return _scenario switch
+        {
+            "choose-account-empty" => new AccountsMessage(true, []),
+            "choose-account-many" => new AccountsMessage(true, [
+                .. SimAccounts,
+                new AccountOption("S-1-5-21-77-77-77-1007", "Maria", false),
+                new AccountOption("S-1-5-21-77-77-77-1008", "Konstantin Konstantinopolsky-Wolfeschlegelsteinhausen", true),
+                new AccountOption("S-1-5-21-77-77-77-1009", "Zoe", false),
+            ]),
+            "choose-account-failed" => new AccountsMessage(false, []),
+            _ => new AccountsMessage(true, SimAccounts),
+        };
+    }
+
+    public async Task<ChooseAccountResultMessage> ChooseAccountAsync(string sid)
+    {
+        Log.Add("choose:" + sid);
+        await Task.Delay(150);
+        if (sid == TakenSid)
+        {
+            return new ChooseAccountResultMessage(false, "ACCOUNT_ASSIGNED", null);
+        }
+
+        var name = SimAccounts.First(a => a.Sid == sid).Name;
+        if (State is { } current)
+        {
+            State = current with { AccountChoicePending = false, ChildAccountName = name };
+            Changed?.Invoke();
+        }
+
+        return new ChooseAccountResultMessage(true, null, name);
+    }
+
+    public Task<DiagnosticsReportMessage> RequestReportAsync() => Task.FromResult(new DiagnosticsReportMessage(
+        "0.0.1",
+        "Microsoft Windows 10.0.19045",
+        "6f1c2c1e-0000-4000-8000-000000000001",
+        ["2026-09-19 12:00:00Z Warning HeartbeatWorker: heartbeat cycle failed [HttpRequestException: boom]"]));
+
+    ConnectResultMessage Accept()
+    {
+        State = Build("choose-account", _now);
+        Changed?.Invoke();
+        return new ConnectResultMessage(true);
+    }
+
+    static StateMessage? Build(string scenario, DateTimeOffset t0)
+    {
+        AllowedHours window = new("WINDOW", "08:00", "21:00");
+        AllowedHours allDay = new("ALLOWED_ALL_DAY", null, null);
+        switch (scenario)
+        {
+            case "starting":
+                return null;
+            case "first-install":
+                return Unlinked(PairingStatus.NotPaired);
+            case "unlinked":
+                return Unlinked(PairingStatus.NotPaired, revoked: true);
+            case "connecting":
+                return Unlinked(PairingStatus.Connecting);
+        }
+
+        StateMessage M(
+            long? limit = 10800,
+            AllowedHours? hours = null,
+            string? name = "Andrei",
+            bool confirmation = false,
+            LinkStatus server = LinkStatus.Ok,
+            LinkStatus internet = LinkStatus.Ok,
+            string? error = null,
+            string verdict = "ALLOWED",
+            string? reason = null,
+            bool protection = true,
+            string? locale = null,
+            long used = 5880,
+            long? remaining = -1,
+            bool accountPending = false,
+            string? account = "Andrei") => new(
+            verdict: verdict,
+            reason: reason,
+            remainingSeconds: remaining == -1 ? limit - used : remaining,
+            usedSeconds: used,
+            limitSeconds: limit,
+            allowedHours: hours ?? window,
+            allowedHoursChangesAt: null,
+            timeZone: "Europe/Berlin",
+            childTimeConfirmed: false,
+            deviceKeyGenerated: false,
+            authOk: true,
+            asOf: t0,
+            childLocale: locale,
+            pairingStatus: PairingStatus.Paired,
+            confirmationPending: confirmation,
+            childDisplayName: name,
+            internetStatus: internet,
+            serverStatus: server,
+            lastServerContactAt: t0,
+            lastErrorCode: error,
+            protectionHealthy: protection,
+            adminExemption: false,
+            extraMinutesRemainingSeconds: null,
+            extraMinutesUsedSeconds: 0,
+            accountChoicePending: accountPending,
+            childAccountName: accountPending ? null : account,
+            deviceName: "DESKTOP-7F3K2L",
+            revoked: false);
+
+        StateMessage Unlinked(PairingStatus status, bool revoked = false) => new(
+            verdict: "ALLOWED",
+            reason: null,
+            remainingSeconds: null,
+            usedSeconds: 0,
+            limitSeconds: null,
+            allowedHours: null,
+            allowedHoursChangesAt: null,
+            timeZone: "Europe/Berlin",
+            childTimeConfirmed: false,
+            deviceKeyGenerated: false,
+            authOk: false,
+            asOf: t0,
+            childLocale: null,
+            pairingStatus: status,
+            confirmationPending: false,
+            childDisplayName: null,
+            internetStatus: LinkStatus.Ok,
+            serverStatus: LinkStatus.Ok,
+            lastServerContactAt: null,
+            lastErrorCode: null,
+            protectionHealthy: true,
+            adminExemption: false,
+            extraMinutesRemainingSeconds: null,
+            extraMinutesUsedSeconds: 0,
+            accountChoicePending: false,
+            childAccountName: null,
+            deviceName: null,
+            revoked: revoked);
+
+        switch (scenario)
+        {
+            case "choose-account":
+            case "choose-account-many":
+            case "choose-account-empty":
+            case "choose-account-failed":
+                return M(confirmation: true, accountPending: true);
+            // linked, child account already chosen
+            case "setup-complete":
+                return M(confirmation: true);
+            case "home-a":
+                return M(hours: window);
+            case "home-b":
+                return M(hours: allDay);
+            case "home-c":
+                return M(null, hours: window);
+            case "home-d":
+                return M(null, hours: allDay);
+            case "home-offline":
+                return M(server: LinkStatus.Unavailable, error: "SERVER_UNREACHABLE");
+            case "home-noname":
+                return M(name: null);
+            case "home-ru":
+                return M(locale: "ru");
+            case "home-extra":
+                return M(7500, used: 10800, remaining: 1200);
+            case "home-extra-locked":
+                return M(7500, reason: "LIMIT_REACHED", verdict: "LOCK", used: 14700, remaining: null);
+            case "diag-server":
+                return M(server: LinkStatus.Unavailable, verdict: "LOCK", error: "SERVER_UNREACHABLE", reason: "NO_CONNECTION");
+            case "diag-internet":
+                return M(server: LinkStatus.Unavailable, internet: LinkStatus.Unavailable, verdict: "LOCK", error: "NO_INTERNET", reason: "NO_CONNECTION");
+            case "diag-service":
+                return M();
+            case "diag-server-ru":
+                return M(server: LinkStatus.Unavailable, verdict: "LOCK", error: "SERVER_UNREACHABLE", reason: "NO_CONNECTION", locale: "ru");
+            default:
+                throw new ArgumentException($"unknown scenario '{scenario}'");
+        }
+    }
+}
