@@ -19,7 +19,7 @@ public sealed class ConsoleSubjects
     public ConsoleSubjects(IReadOnlyDictionary<string, string>? snapshot = null)
         => _bySid = snapshot is null
             ? new Dictionary<string, string>()
-            : new Dictionary<string, string>(snapshot);
+            : snapshot.ToDictionary(p => p.Key, p => p.Value);
 
     /// <summary>State does not survive a registration (console mappings included).</summary>
     public void Clear() { lock (_gate) _bySid.Clear(); }

@@ -7,7 +7,7 @@ public interface IAgentStateStore
 {
     /// <summary>Missing, unreadable, malformed, or oversized (>1 MB) states fall back to
     /// defaults (mode Monitor, link Unknown) — never a partial parse.</summary>
-    AgentState Load();
+    AgentState? Load();
 
     void Save(AgentState state);
 }

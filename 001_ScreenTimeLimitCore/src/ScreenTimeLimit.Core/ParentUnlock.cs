@@ -211,7 +211,7 @@ public sealed class ParentUnlock
         long covered = (long)Math.Ceiling(_session.TotalSeconds);
         return server with
         {
-            Type = covered > _warnSeconds ? VerdictType.Ok : VerdictType.Warn,
+            Type = covered > _warnSeconds ? VerdictType.Allowed : VerdictType.Warn,
             Reason = SessionReason,
             RemainingSeconds = covered,
             NextChangeAt = _clock.Now(wall, awake) + _session

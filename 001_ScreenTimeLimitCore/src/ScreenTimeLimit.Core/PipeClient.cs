@@ -34,7 +34,7 @@ public sealed class PipeClient
         {
             try
             {
-                await using var pipe = new NamedPipeClientStream(_serverName, _pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+                using var pipe = new NamedPipeClientStream(_serverName, _pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
                 await pipe.ConnectAsync(ct);
                 lock (_gate)
                 {

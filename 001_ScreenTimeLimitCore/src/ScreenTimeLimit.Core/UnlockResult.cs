@@ -1,5 +1,3 @@
 namespace ScreenTimeLimit.Core;
 
-public enum UnlockStatus { Accepted, Rejected, RateLimited, HotAdded, Transient }
-
 public sealed record UnlockResult(UnlockStatus Status, int AttemptsLeft = 0, long RetryAfterSeconds = 0, int Minutes = 0);

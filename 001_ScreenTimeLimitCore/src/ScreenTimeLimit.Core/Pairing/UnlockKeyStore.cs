@@ -16,12 +16,6 @@ public interface IUnlockKeyStore
     IReadOnlyDictionary<Guid, byte[]> All();
 }
 
-/// <summary>Where <see cref="UnlockKeySync"/> writes what the server sent down.</summary>
-public interface IUnlockKeySink
-{
-    void Apply(IReadOnlyDictionary<Guid, byte[]> add, IReadOnlyCollection<Guid> remove);
-}
-
 public sealed class FileUnlockKeyStore : IUnlockKeyStore, IUnlockKeySink
 {
     public const int KeyBytes = 32;

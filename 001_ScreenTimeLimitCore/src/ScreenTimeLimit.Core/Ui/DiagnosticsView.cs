@@ -67,10 +67,10 @@ public sealed record DiagnosticsView(
             Pairing: view.Rows[3].Value,
             Internet: view.Rows[1].Value,
             Server: view.Rows[2].Value,
-            Service: view.Rows[0].Value,
+            AgentService: view.Rows[0].Value,
             LastSyncAt: state?.LastSyncAt,
-            Warnings: warnings,
-            Log: report?.LogLines ?? System.Array.Empty<string>());
+            ErrorCodes: warnings,
+            LogLines: report?.LogLines ?? System.Array.Empty<string>());
     }
 
     public static string VersionText(Strings s, string version) => s.Get("diag.version", version);
@@ -102,7 +102,7 @@ public sealed record DiagnosticsView(
         var label = s.Get("diag.row.pairing");
         return state.Pairing switch
         {
-            PairingStatus.NotPaired =>
+            PairingStatus.Unpaired =>
                 new DiagnosticsRow(label, s.Get("diag.value.notLinked"), StatusTone.Negative),
             PairingStatus.Connecting =>
                 new DiagnosticsRow(label, s.Get("diag.value.linking"), StatusTone.Neutral),
@@ -123,7 +123,7 @@ public sealed record DiagnosticsView(
         {
             return s.Get("diag.text.relink");
         }
-        if (state.Pairing == PairingStatus.NotPaired)
+        if (state.Pairing == PairingStatus.Unpaired)
         {
             return s.Get("diag.text.pairFailed");
         }

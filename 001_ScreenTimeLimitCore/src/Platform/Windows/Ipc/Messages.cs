@@ -1,8 +1,8 @@
 namespace ScreenTimeLimit.Core;
 
-public sealed record ChooseAccountResultMessage(bool Ok, string Reason, string AccountName);
+public sealed record ChooseAccountResultMessage(bool Ok, string? Reason = null, string? AccountName = null);
 
-public sealed record ConnectResultMessage(bool Ok, string Reason);
+public sealed record ConnectResultMessage(bool Ok, string? Reason = null);
 
 public sealed record HelloMessage(bool SessionActive, bool Locked);
 
@@ -21,5 +21,3 @@ public sealed record UnlockResultMessage(UnlockStatus Status, int AttemptsLeft, 
 public sealed record AccountsRequestMessage;
 
 public sealed record ChooseAccountMessage(string Sid);
-
-public sealed record DiagnosticsRequestMessage;
