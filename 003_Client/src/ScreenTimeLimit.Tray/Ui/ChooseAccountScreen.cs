@@ -345,6 +345,8 @@ internal sealed class FinishLaterDialog : Control
     public SecondaryButton Keep => _keep;
     public PrimaryButton Finish => _finish;
 
+    private new int DeviceDpi => Theme.DpiOf(this);
+
     private int S(int px) => Theme.S(px, DeviceDpi);
 
     /// Fotografa a tela de trás para servir de fundo escurecido enquanto o diálogo

@@ -130,6 +130,6 @@ internal sealed class DiagnosticsScreen : ScreenView
         y = PlaceText(_note, y, Pad, w);
         _version.Text = DiagnosticsView.VersionText(T, AppVersion.Current);
         var versionHeight = _version.HeightFor(w);
-        PlaceText(_version, Math.Max(y + S(8), Height - versionHeight - S(8)), Pad, w);
+        PlaceText(_version, Math.Max(y + S(8), Height - versionHeight - S(12)), Pad, w);
     }
 }

@@ -150,9 +150,9 @@ internal sealed class SimBackend : IUiBackend
             case "starting":
                 return null;
             case "first-install":
-                return Unlinked(PairingStatus.NotPaired);
+                return Unlinked(PairingStatus.Unpaired);
             case "unlinked":
-                return Unlinked(PairingStatus.NotPaired, revoked: true);
+                return Unlinked(PairingStatus.Unpaired, revoked: true);
             case "connecting":
                 return Unlinked(PairingStatus.Connecting);
         }
@@ -173,64 +173,64 @@ internal sealed class SimBackend : IUiBackend
             long? remaining = -1,
             bool accountPending = false,
             string? account = "Andrei") => new(
-            verdict: verdict,
-            reason: reason,
-            remainingSeconds: remaining == -1 ? limit - used : remaining,
-            usedSeconds: used,
-            limitSeconds: limit,
-            allowedHours: hours ?? window,
-            allowedHoursChangesAt: null,
-            timeZone: "Europe/Berlin",
-            childTimeConfirmed: false,
-            deviceKeyGenerated: false,
-            authOk: true,
-            asOf: t0,
-            childLocale: locale,
-            pairingStatus: PairingStatus.Paired,
-            confirmationPending: confirmation,
-            childDisplayName: name,
-            internetStatus: internet,
-            serverStatus: server,
-            lastServerContactAt: t0,
-            lastErrorCode: error,
-            protectionHealthy: protection,
-            adminExemption: false,
-            extraMinutesRemainingSeconds: null,
-            extraMinutesUsedSeconds: 0,
-            accountChoicePending: accountPending,
-            childAccountName: accountPending ? null : account,
-            deviceName: "DESKTOP-7F3K2L",
-            revoked: false);
+            Verdict: verdict,
+            Reason: reason,
+            RemainingSeconds: remaining == -1 ? limit - used : remaining,
+            UsedSecondsToday: used,
+            DailyLimitSecondsToday: limit,
+            AllowedHoursToday: hours ?? window,
+            NextChangeAt: null,
+            Timezone: "Europe/Berlin",
+            ShowOverlay: false,
+            Enforcing: false,
+            Connected: true,
+            AsOf: t0,
+            Locale: locale,
+            Pairing: PairingStatus.Paired,
+            ConfirmationPending: confirmation,
+            ChildName: name,
+            Internet: internet,
+            Server: server,
+            LastSyncAt: t0,
+            LastErrorCode: error,
+            ProtectionActive: protection,
+            ParentUnlockAvailable: false,
+            ParentSessionSeconds: null,
+            UnlockLockedForSeconds: 0,
+            AccountChoicePending: accountPending,
+            ChildAccountName: accountPending ? null : account,
+            ComputerName: "DESKTOP-7F3K2L",
+            RegistrationRevoked: false);
 
         StateMessage Unlinked(PairingStatus status, bool revoked = false) => new(
-            verdict: "ALLOWED",
-            reason: null,
-            remainingSeconds: null,
-            usedSeconds: 0,
-            limitSeconds: null,
-            allowedHours: null,
-            allowedHoursChangesAt: null,
-            timeZone: "Europe/Berlin",
-            childTimeConfirmed: false,
-            deviceKeyGenerated: false,
-            authOk: false,
-            asOf: t0,
-            childLocale: null,
-            pairingStatus: status,
-            confirmationPending: false,
-            childDisplayName: null,
-            internetStatus: LinkStatus.Ok,
-            serverStatus: LinkStatus.Ok,
-            lastServerContactAt: null,
-            lastErrorCode: null,
-            protectionHealthy: true,
-            adminExemption: false,
-            extraMinutesRemainingSeconds: null,
-            extraMinutesUsedSeconds: 0,
-            accountChoicePending: false,
-            childAccountName: null,
-            deviceName: null,
-            revoked: revoked);
+            Verdict: "ALLOWED",
+            Reason: null,
+            RemainingSeconds: null,
+            UsedSecondsToday: 0,
+            DailyLimitSecondsToday: null,
+            AllowedHoursToday: null,
+            NextChangeAt: null,
+            Timezone: "Europe/Berlin",
+            ShowOverlay: false,
+            Enforcing: false,
+            Connected: false,
+            AsOf: t0,
+            Locale: null,
+            Pairing: status,
+            ConfirmationPending: false,
+            ChildName: null,
+            Internet: LinkStatus.Ok,
+            Server: LinkStatus.Ok,
+            LastSyncAt: null,
+            LastErrorCode: null,
+            ProtectionActive: true,
+            ParentUnlockAvailable: false,
+            ParentSessionSeconds: null,
+            UnlockLockedForSeconds: 0,
+            AccountChoicePending: false,
+            ChildAccountName: null,
+            ComputerName: null,
+            RegistrationRevoked: revoked);
 
         switch (scenario)
         {
@@ -251,7 +251,7 @@ internal sealed class SimBackend : IUiBackend
             case "home-d":
                 return M(null, hours: allDay);
             case "home-offline":
-                return M(server: LinkStatus.Unavailable, error: "SERVER_UNREACHABLE");
+                return M(server: LinkStatus.Down, error: "SERVER_UNREACHABLE");
             case "home-noname":
                 return M(name: null);
             case "home-ru":
@@ -261,13 +261,13 @@ internal sealed class SimBackend : IUiBackend
             case "home-extra-locked":
                 return M(7500, reason: "LIMIT_REACHED", verdict: "LOCK", used: 14700, remaining: null);
             case "diag-server":
-                return M(server: LinkStatus.Unavailable, verdict: "LOCK", error: "SERVER_UNREACHABLE", reason: "NO_CONNECTION");
+                return M(server: LinkStatus.Down, verdict: "LOCK", error: "SERVER_UNREACHABLE", reason: "NO_CONNECTION");
             case "diag-internet":
-                return M(server: LinkStatus.Unavailable, internet: LinkStatus.Unavailable, verdict: "LOCK", error: "NO_INTERNET", reason: "NO_CONNECTION");
+                return M(server: LinkStatus.Down, internet: LinkStatus.Down, verdict: "LOCK", error: "NO_INTERNET", reason: "NO_CONNECTION");
             case "diag-service":
                 return M();
             case "diag-server-ru":
-                return M(server: LinkStatus.Unavailable, verdict: "LOCK", error: "SERVER_UNREACHABLE", reason: "NO_CONNECTION", locale: "ru");
+                return M(server: LinkStatus.Down, verdict: "LOCK", error: "SERVER_UNREACHABLE", reason: "NO_CONNECTION", locale: "ru");
             default:
                 throw new ArgumentException($"unknown scenario '{scenario}'");
         }

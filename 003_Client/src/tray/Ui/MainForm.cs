@@ -107,7 +107,7 @@ internal sealed class MainForm : Form, IScreenHost
 
         if (screen is DiagnosticsScreen diag)
         {
-            diag.CanGoBack = state is { Pairing: PairingStatus.Connected } && _backend.ServiceReachable;
+            diag.CanGoBack = state is { Pairing: PairingStatus.Paired } && _backend.ServiceReachable;
         }
 
         if (screenChanged)
@@ -129,7 +129,7 @@ internal sealed class MainForm : Form, IScreenHost
     public void OpenPairing()
     {
         var state = _backend.State;
-        if (state is { Pairing: PairingStatus.NotLinked })
+        if (state is { Pairing: PairingStatus.Unpaired })
         {
             _flow = Flow.Pairing;
             Refresh();
@@ -165,7 +165,7 @@ internal sealed class MainForm : Form, IScreenHost
             UiScreen.ChooseAccount => "choose-account",
             UiScreen.SetupComplete => _confirmationSent ? "home" : "setup-complete",
             UiScreen.Home => _manualDiagnostics ? "diagnostics" : "home",
-            _ => _dismissedDiagnostics && state is { Pairing: PairingStatus.Connected } && reachable
+            _ => _dismissedDiagnostics && state is { Pairing: PairingStatus.Paired } && reachable
                 ? "home"
                 : "diagnostics",
         };
@@ -284,9 +284,16 @@ internal sealed class MainForm : Form, IScreenHost
         ClientSize = new Size(Theme.S(520, DeviceDpi), Theme.S(420, DeviceDpi));
     }
 
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
+    // Mono has no DeviceDpi and no OnDpiChanged (a form overriding it does not load there):
+    // the DPI is read through Theme, and Windows' WM_DPICHANGED is caught here.
+    private new int DeviceDpi => Theme.DpiOf(this);
+
+    private const int WmDpiChanged = 0x02E0;
+
+    protected override void WndProc(ref Message m)
     {
-        base.OnDpiChanged(e);
+        base.WndProc(ref m);
+        if (m.Msg != WmDpiChanged) return;
         ApplyClientSize();
         _current?.DoLayout();
     }

@@ -86,7 +86,7 @@ internal sealed class HomeScreen : ScreenView
         _name.Text = view.ChildName ?? T.Get("home.thisComputer");
         _where.Text = view.ChildName == null ? string.Empty : T.Get("home.onThisComputer");
         _protection.Text = view.ProtectionText;
-        _protection.Tone = StatusTone.Info;
+        _protection.Tone = StatusTone.Neutral;
         _cardLabel.Text = T.Get("home.timeSpent");
         _cardValue.Text = view.UsedText;
         _track.Visible = view.HasLimit;

@@ -5,7 +5,7 @@ namespace ScreenTimeLimit.Tray.Ui;
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
 internal sealed class NotLinkedScreen : ScreenView
 {
-    private readonly StatusPill _pill = new() { Tone = StatusTone.Info };
+    private readonly StatusPill _pill = new() { Tone = StatusTone.Neutral };
     private readonly IconBadge _badge = new();
     private readonly TextBlock _title;
     private readonly TextBlock _text;

@@ -7,7 +7,7 @@ namespace ScreenTimeLimit.Tray.Ui;
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
 internal sealed class PairingErrorScreen : ScreenView
 {
-    private readonly IconBadge _badge = new() { Kind = IconKind.Alert, Tone = Core.StatusTone.Danger };
+    private readonly IconBadge _badge = new() { Kind = IconKind.Alert, Tone = Core.StatusTone.Negative };
     private readonly TextBlock _title;
     private readonly TextBlock _text;
     private readonly PrimaryButton _tryAgain;

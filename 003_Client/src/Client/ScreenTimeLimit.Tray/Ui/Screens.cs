@@ -31,6 +31,9 @@ internal abstract class ScreenView : Control
 
     protected Strings T => Host.Strings;
 
+    /// <summary>Hides <c>Control.DeviceDpi</c>, which Mono lacks.</summary>
+    public new int DeviceDpi => Theme.DpiOf(this);
+
     protected int S(int px) => Theme.S(px, DeviceDpi);
 
     /// <summary>The inset every screen keeps from the window edge.</summary>
@@ -49,8 +52,8 @@ internal abstract class ScreenView : Control
         DoLayout();
     }
 
-    protected TextBlock Txt(Weight weight, float px, Color color, bool center = false) =>
-        new() { Weight = weight, Px = px, Color = color, Center = center, BackColor = BackColor };
+    protected TextBlock Txt(Weight weight, float px, Color? color = null, bool center = false, bool wrap = true) =>
+        new() { Weight = weight, Px = px, Color = color ?? Theme.Text, Center = center, Wrap = wrap, BackColor = BackColor };
 
     protected QuietLink Link(Action onClick, Color? color = null)
     {

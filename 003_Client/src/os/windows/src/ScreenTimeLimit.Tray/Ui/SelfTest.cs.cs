@@ -62,15 +62,15 @@ internal static class SelfTest
         Check(await WaitFor("choose-account"), "the accepted code goes straight to 'Choose Windows account' (D58)");
 
         var choose = (ChooseAccountScreen)form.Screen("choose-account");
-        await choose.LoadAsync(firstOpen: false);
-        Check(choose.Rows.Select(r => r.AccountName).SequenceEqual(new[] { "Sam Porter", "Robin", "Family" }),
+        await choose.LoadAsync(manual: false);
+        Check(choose.Rows.Select(r => r.AccountName).SequenceEqual(new[] { "Andrei", "Family", "Sam Carter" }),
             "accounts are listed by name");
         Check(choose.SelectedSid == null && !Find<PrimaryButton>(b => b.Text == "Connect account").Enabled,
             "nothing is preselected and 'Connect account' waits for a choice");
-        Check(choose.Rows.Single(r => r.AccountName == "Robin").CurrentText == "Currently signed in",
+        Check(choose.Rows.Single(r => r.AccountName == "Andrei").CurrentText == "Currently signed in",
             "the window's own account reads 'Currently signed in'");
 
-        choose.Rows.Single(r => r.AccountName == "Sam Porter").Press();
+        choose.Rows.Single(r => r.AccountName == "Sam Carter").Press();
         form.Refresh();
         Check(Descendants(choose).OfType<WarningNote>().Any(n => n.Visible), "an Administrator account shows the warning");
 
@@ -85,13 +85,13 @@ internal static class SelfTest
         Check(Descendants(choose).OfType<TextBlock>().Any(t => t.Visible && t.Text.StartsWith("This Windows account is no longer available")),
             "an account taken meanwhile is refused with 'no longer available'");
 
-        // The real flow: Robin → Setup complete → Go to Home → relaunch → Home.
-        await choose.LoadAsync(firstOpen: true);
-        choose.Rows.Single(r => r.AccountName == "Robin").Press();
+        // The real flow: Andrei → Setup complete → Go to Home → relaunch → Home.
+        await choose.LoadAsync(manual: true);
+        choose.Rows.Single(r => r.AccountName == "Andrei").Press();
         await choose.ConnectAsync();
         Check(await WaitFor("setup-complete"), "'Connect account' leads to 'Setup complete!'");
         Check(Descendants(form.Screen("setup-complete")).OfType<TextBlock>().Any(t =>
-            t.Text == "Robin's Windows account is now connected to Screen Time Limit."),
+            t.Text == "Andrei's Windows account is now connected to Screen Time Limit."),
             "Setup complete names the connected account");
 
         Find<PrimaryButton>(b => b.Text == "Go to Home").Press();
@@ -102,7 +102,7 @@ internal static class SelfTest
 
         // D74: six accounts scroll; the last one is reachable.
         sim.Load("choose-account-many");
-        await choose.LoadAsync(firstOpen: false);
+        await choose.LoadAsync(manual: false);
         var seventh = choose.Rows.Last();
         var list = (ScrollableControl)seventh.Parent!;
         Check(choose.Rows.Count == 6 && list.VerticalScroll.Visible, "six accounts make the list scroll");
@@ -116,13 +116,13 @@ internal static class SelfTest
 
         // An empty list and the Refresh affordance.
         sim.Load("choose-account-empty");
-        await choose.LoadAsync(firstOpen: false);
+        await choose.LoadAsync(manual: false);
         Check(Descendants(choose).OfType<TextBlock>().Any(t => t.Visible && t.Text == "No Windows accounts found")
             && !Find<PrimaryButton>(b => b.Text == "Connect account").Enabled,
             "an empty list says 'No Windows accounts found' and keeps 'Connect account' off");
 
         sim.Load("choose-account-failed");
-        await choose.LoadAsync(firstOpen: false);
+        await choose.LoadAsync(manual: false);
         Check(Descendants(choose).OfType<TextBlock>().Any(t => t.Visible && t.Text == "Couldn't refresh accounts. Try again.")
             && Descendants(choose).OfType<SecondaryButton>().Any(b => b.Visible && b.Text == "Refresh"),
             "a list that can't be read offers Refresh with 'Couldn't refresh accounts. Try again.'");
@@ -130,7 +130,7 @@ internal static class SelfTest
         // D71: 'Set up Windows account later' on a paired, confirmed computer.
         sim.Load("choose-account");
         Check(await WaitFor("choose-account"), "an unfinished account choice opens 'Choose Windows account'");
-        await choose.LoadAsync(firstOpen: false);
+        await choose.LoadAsync(manual: false);
         Find<QuietLink>(c => c.Text == "Set up Windows account later").Press();
         Check(choose.DialogOpen, "'Set up Windows account later' asks 'Finish setup later?'");
         var ask = Descendants(choose).OfType<FinishLaterDialog>().Single();
@@ -145,7 +145,7 @@ internal static class SelfTest
         Check(await WaitFor("setup-complete"), "'Finish later' shows 'Setup complete!'");
 
         Check(Descendants(form.Screen("setup-complete")).OfType<RowList>().Single().Rows.Any(r =>
-            r.Value == "Not connected yet" && r.Tone == StatusTone.Warn)
+            r.Value == "Not connected yet" && r.Tone == StatusTone.Warning)
             && Descendants(form.Screen("setup-complete")).OfType<StepNote>().Any(n => n.Visible),
             "a deferred choice reads 'Not connected yet' with 'One step remaining'");
 
@@ -177,7 +177,7 @@ internal static class SelfTest
         sim.Load("home-a");
         await WaitFor("home");
         Find<QuietLink>(c => c.Text == "Manage in the parent app").Press();
-        Check(opened.Contains("https://app.parent-portal.example"), "'Manage in the parent app' opens the parent app");
+        Check(opened.Contains("https://app.parental-portal.example"), "'Manage in the parent app' opens the parent app");
 
         sim.Load("home-a");
         await WaitFor("home");
@@ -233,7 +233,7 @@ internal static class SelfTest
         Find<QuietLink>(c => c.Text == "Contact support").Press();
         await Task.Delay(300);
         var mail = opened.LastOrDefault() ?? string.Empty;
-        Check(mail.StartsWith("mailto:helpdesk@support.example?subject=", StringComparison.Ordinal)
+        Check(mail.StartsWith("mailto:support@parental-portal.example?subject=", StringComparison.Ordinal)
             && Uri.UnescapeDataString(mail).Contains("Agent version: 0.0.1")
             && Uri.UnescapeDataString(mail).Contains("SERVER_UNREACHABLE"),
             "'Contact support' opens a pre-filled mail with diagnostic information");
