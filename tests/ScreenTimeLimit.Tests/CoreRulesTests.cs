@@ -120,9 +120,7 @@ public sealed class CoreRulesTests : IDisposable
     [Fact]
     public void EveryCatalogKeyTheCodeReads_ResolvesInAmericanEnglish()
     {
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(root.FullName, "ScreenTimeLimit.sln"))) root = root.Parent!;
-        var read = Directory.EnumerateFiles(root.FullName, "*.cs", SearchOption.AllDirectories)
+        var read = Directory.EnumerateFiles(AgentRun.FindRoot(), "*.cs", SearchOption.AllDirectories)
             .Where(f => !f.Contains("/bin/") && !f.Contains("/obj/") && !f.Contains("/tests/"))
             .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"\.Get\(\s*""([a-z][\w.]*\w)""").Select(m => m.Groups[1].Value));
         string[] built =

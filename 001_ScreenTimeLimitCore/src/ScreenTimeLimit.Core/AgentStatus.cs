@@ -238,6 +238,49 @@ public sealed class AgentStatus
         }
     }
 
+    /// <summary>
+    /// What the tray is shown: this status with the effective verdict, what enforcement decided
+    /// this cycle, and the parent unlock's standing for the child at the console.
+    /// </summary>
+    public StateMessage ToStateMessage(Verdict verdict, EnforcementDecision decision, EnforcementSettings settings,
+        ParentUnlock unlock, Guid? childAtConsole, string timezone, DateTimeOffset now)
+    {
+        lock (_gate)
+        {
+            var response = _state.LastResponse;
+            var account = ChildAccount(response);
+            return new StateMessage(
+                Verdict: verdict.Type.ToString().ToUpperInvariant(),
+                Reason: verdict.Reason ?? string.Empty,
+                RemainingSeconds: verdict.RemainingSeconds,
+                UsedSecondsToday: response?.UsedSecondsToday ?? 0,
+                DailyLimitSecondsToday: response?.DailyLimitSecondsToday,
+                AllowedHoursToday: response?.AllowedHoursToday!,
+                NextChangeAt: verdict.NextChangeAt,
+                Timezone: timezone,
+                ShowOverlay: decision.ShowOverlay,
+                Enforcing: decision.Enforcing,
+                Connected: _paired && _server == LinkStatus.Ok,
+                AsOf: now,
+                Locale: settings.Config.Locale,
+                Pairing: _connecting ? PairingStatus.Connecting : _paired ? PairingStatus.Paired : PairingStatus.Unpaired,
+                ConfirmationPending: _paired && !_state.PairingConfirmationShown,
+                ChildName: _state.ChildName,
+                Internet: _internet,
+                Server: _server,
+                LastSyncAt: _state.LastSyncAt,
+                LastErrorCode: _state.LastErrorCode,
+                ProtectionActive: !settings.SafeMode,
+                ParentUnlockAvailable: verdict.Type == VerdictType.Lock && childAtConsole is { } child && unlock.HasKey(child),
+                ParentSessionSeconds: unlock.SessionActive ? (long)Math.Ceiling(unlock.SessionRemaining.TotalSeconds) : null,
+                UnlockLockedForSeconds: (long)Math.Ceiling(unlock.LockoutRemaining.TotalSeconds),
+                AccountChoicePending: ReportsAccounts && _paired && account is null,
+                ChildAccountName: account,
+                ComputerName: ComputerName,
+                RegistrationRevoked: _state.RegistrationRevoked);
+        }
+    }
+
     // The sign-in name the server resolves the child from: the server's own
     // heartbeat answer, else the account the child named on the handoff screen.
     private string? ChildAccount(HeartbeatResponse? r) =>

@@ -17,6 +17,7 @@ public sealed class AgentOptions
     public EnforcementMode EnforcementMode { get; set; }
     public bool SelfUpdateEnabled { get; set; } = true;
     public bool AllowHttpUpdates { get; set; }
+    public string InternetProbeUrl { get; set; } = "http://www.msftconnecttest.com/connecttest.txt";
     public string DeviceFilePath => Path.Combine(StateDirectory, "device.json");
     public string InstallationTokenPath => Path.Combine(StateDirectory, "installation-token.txt");
     public string EventQueuePath => Path.Combine(StateDirectory, "events.ndjson");

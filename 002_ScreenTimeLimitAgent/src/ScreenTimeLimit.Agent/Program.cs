@@ -17,7 +17,11 @@ builder.Services.AddHostedService<HeartbeatService>();
 builder.Services.AddSingleton<UnlockManager>();
 builder.Services.AddSingleton<AgentUpdateService>();
 builder.Services.AddHostedService<AgentUpdateLoopService>();
-builder.Services.AddSingleton<LogRingBuffer>();
+builder.Services.AddSingleton<AgentContext>();
+// The ring the tray's diagnostics report reads, filled by the provider that also writes agent.log.
+var logRing = new LogRingBuffer(200);
+builder.Services.AddSingleton(logRing);
+builder.Logging.AddProvider(new AgentLogProvider(logRing, new AgentOptions { StateDirectory = stateDirectory }.LogFilePath));
 builder.Services.AddSingleton<AgentEventBridge>();
 
 builder.Services.AddWindowsService((Action<WindowsServiceLifetimeOptions>)(o => o.ServiceName = "ScreenTimeLimit.Agent"));

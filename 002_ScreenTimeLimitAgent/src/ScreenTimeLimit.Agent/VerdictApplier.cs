@@ -17,7 +17,7 @@ public sealed class VerdictApplier(ILogger<VerdictApplier> log)
             log.LogInformation("verdict {Old} ({OldReason}) -> {New} ({Reason})", _lastVerdict, _lastReason, verdict.Type, verdict.Reason);
             _lastVerdict = verdict.Type;
             _lastReason = verdict.Reason;
-            if (verdict.Type == VerdictType.LimitReached && !decision.DoLock)
+            if (verdict.Type == VerdictType.Lock && !decision.DoLock)
             {
                 log.LogWarning("WOULD LOCK ({Reason}) — not enforcing ({Note})", verdict.Reason, decision.Note);
             }

@@ -22,6 +22,7 @@ public static partial class AgentErrorReporting
     {
         if (string.IsNullOrWhiteSpace(dsn))
         {
+            options.Dsn = string.Empty; // Sentry's own word for "off"; left unset, it refuses to start
             return;
         }
 
