@@ -8,6 +8,8 @@ namespace ScreenTimeLimit.Tests;
 /// <summary>The agent's jobs, run as the programs run: the stub, the agent, and a pipe client for the tray.</summary>
 public sealed class AgentJobsTests
 {
+    private static readonly Strings Us = Strings.For("en-US");
+
     private static string StatePath(AgentRun run) => Path.Combine(run.StateDir, "agent-state.json");
 
     [Fact]
@@ -70,12 +72,14 @@ public sealed class AgentJobsTests
         run.WritePolicy(p => p["dailyLimitMinutes"] = 45);
         var changed = await run.WaitFor<StateMessage>(s => s.DailyLimitSecondsToday == 2700);
         Assert.Equal("ALLOWED", changed.Verdict);
+        Assert.Equal(("Andrei", "45 min"), (HomeView.Build(Us, changed, changed.AsOf).ChildName, HomeView.Build(Us, changed, changed.AsOf).DailyLimitText));
 
         run.WritePolicy(p => p["dailyLimitMinutes"] = 0);
         var blocked = await run.WaitFor<StateMessage>(s => s.Verdict == "LOCK");
 
         Assert.Equal(("LIMIT_REACHED", true, false), (blocked.Reason, blocked.ShowOverlay, blocked.Enforcing));
         Assert.True(blocked.ParentUnlockAvailable);
+        Assert.Equal(Us.Get("tooltip.unavailable"), TrayText.Tooltip(Us, blocked, blocked.AsOf));
     }
 
     [Fact]
@@ -125,6 +129,10 @@ public sealed class AgentJobsTests
         var device = JsonDocument.Parse(File.ReadAllText(Path.Combine(run.StateDir, "device.json"))).RootElement.GetProperty("deviceId").GetString();
         Assert.Equal((AppVersion.Current, device), (report.AgentVersion, report.DeviceId));
         Assert.Contains(report.LogLines, l => l.Contains("paired from the installation token"));
+        var mail = Uri.UnescapeDataString(SupportReport.Compose("support@parental-portal.example", Us,
+            DiagnosticsView.Info(Us, run.State, report, true), include: true));
+        Assert.Contains($"Agent version: {AppVersion.Current}", mail);
+        Assert.Contains($"Device ID: {device}", mail);
     }
 
     [Fact]
@@ -163,9 +171,9 @@ public sealed class AgentJobsTests
         var down = await run.WaitFor<StateMessage>(s => s.LastErrorCode is not null);
 
         Assert.Equal(("SERVER_UNREACHABLE", LinkStatus.Ok, LinkStatus.Down), (down.LastErrorCode, down.Internet, down.Server));
-        Assert.Equal(Strings.For("en-US").Get("diag.text.noServer"), DiagnosticsView.Build(Strings.For("en-US"), down, true).Text);
+        Assert.Equal(Us.Get("diag.text.noServer"), DiagnosticsView.Build(Us, down, true).Text);
         run.StopAgent();
-        Assert.Equal(Strings.For("en-US").Get("diag.value.notRunning"), DiagnosticsView.Build(Strings.For("en-US"), down, false).Rows[0].Value);
+        Assert.Equal(Us.Get("diag.value.notRunning"), DiagnosticsView.Build(Us, down, false).Rows[0].Value);
     }
 
     [Fact]

@@ -108,6 +108,9 @@ public sealed class AgentRun : IAsyncDisposable
 
     public int Count { get { lock (_received) return _received.Count; } }
 
+    /// <summary>The last state the agent sent.</summary>
+    public StateMessage? State { get { lock (_received) return _received.OfType<StateMessage>().LastOrDefault(); } }
+
     /// <summary>Sends <paramref name="request"/> and waits for the answer of type <typeparamref name="T"/>.</summary>
     public async Task<T> Ask<T>(object request)
     {

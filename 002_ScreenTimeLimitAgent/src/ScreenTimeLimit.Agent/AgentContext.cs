@@ -84,11 +84,18 @@ public sealed class AgentContext
     /// <summary>Enforcement routes a lock to the tray in this session.</summary>
     public event Action<int>? LockRequested;
 
+    private volatile bool _refresh;
+
+    /// <summary>A heartbeat was tried: the next state goes out even unchanged, so a tray waiting on
+    /// its retry sees a fresh <see cref="StateMessage.AsOf"/>.</summary>
+    public void Refresh() => _refresh = true;
+
     /// <summary>Hands the trays a state that differs from the last one in more than its age and
-    /// the counters the tray runs down on its own.</summary>
+    /// the counters the tray runs down on its own, or any state after a heartbeat.</summary>
     public void Publish(StateMessage state)
     {
-        if (State is { } last && Shape(last) == Shape(state)) return;
+        if (!_refresh && State is { } last && Shape(last) == Shape(state)) return;
+        _refresh = false;
         State = state;
         StateChanged?.Invoke(state);
     }

@@ -43,6 +43,7 @@ public sealed class HeartbeatService(
             {
                 await OnFailureAsync(ex, stoppingToken);
             }
+            ctx.Refresh();
             if (ctx.Verdicts.IsReconnecting(DateTimeOffset.UtcNow))
             {
                 wait = TimeSpan.FromSeconds(ctx.Options.ReconnectRetrySeconds);

@@ -112,6 +112,8 @@ public sealed class TrayContext : ApplicationContext
         // A lock command locks the workstation; a failure is only logged.
         if (message is LockMessage)
         {
+            // LockWorkStation is Windows' own (user32); elsewhere the overlay is the whole lock.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
             if (!LockWorkStation())
                 Program.Log("LockWorkStation", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
             return;
