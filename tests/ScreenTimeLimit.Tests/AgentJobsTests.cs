@@ -56,11 +56,11 @@ public sealed class AgentJobsTests
         Assert.Equal("TOO_MANY_ATTEMPTS", sixth.Reason);
     }
 
-    private static async Task<AgentRun> PairedAsync(int heartbeatSeconds = 1, string? internetProbeUrl = null)
+    private static async Task<AgentRun> PairedAsync(int heartbeatSeconds = 1, string? internetProbeUrl = null, string extraArgs = "")
     {
         var run = new AgentRun();
         File.WriteAllText(Path.Combine(run.StateDir, "installation-token.txt"), AgentRun.Token);
-        run.Start(heartbeatSeconds: heartbeatSeconds, internetProbeUrl: internetProbeUrl);
+        run.Start(heartbeatSeconds: heartbeatSeconds, internetProbeUrl: internetProbeUrl, extraArgs: extraArgs);
         await run.WaitFor<StateMessage>(s => s.LastSyncAt is not null);
         return run;
     }
@@ -94,6 +94,39 @@ public sealed class AgentJobsTests
         await run.WaitFor<LockMessage>(since: since);
 
         Assert.True(state.Enforcing);
+    }
+
+    [Fact]
+    public async Task ALockLoop_IsQueuedAsAnEvent_AndFlushedToThePortalWithTheHeartbeat()
+    {
+        await using var run = await PairedAsync();
+        run.WritePolicy(p => p["manualBlock"] = true);
+        await run.WaitFor<StateMessage>(s => s.Verdict == "LOCK");
+
+        // Three sign-ins into a locked computer inside the loop window.
+        for (var i = 0; i < 3; i++)
+        {
+            await run.SendAsync(new SessionMessage(true, Locked: true));
+            await run.SendAsync(new SessionMessage(true, Locked: false));
+        }
+
+        for (var waited = 0; !run.StubLogContains("LOCK_LOOP") && waited < 10_000; waited += 100) await Task.Delay(100);
+        Assert.True(run.StubLogContains("LOCK_LOOP"));
+        Assert.False(File.Exists(Path.Combine(run.StateDir, "events.ndjson")));
+    }
+
+    [Fact]
+    public async Task AnUpdateOffer_FromTheHeartbeat_IsFetchedAndVerified()
+    {
+        await using var run = await PairedAsync(extraArgs: "--ScreenTimeLimit:AllowHttpUpdates=true");
+        File.WriteAllText(Path.Combine(run.Dir, "next.msi"), "the next build");
+        run.WritePolicy(p => p["update"] = new System.Text.Json.Nodes.JsonObject { ["version"] = "99.0.0", ["file"] = "next.msi" });
+
+        var log = Path.Combine(run.StateDir, "agent.log");
+        for (var waited = 0; !File.ReadAllText(log).Contains("self-update: 99.0.0") && waited < 10_000; waited += 100) await Task.Delay(100);
+
+        Assert.Equal("the next build", File.ReadAllText(Path.Combine(run.StateDir, "update", "ScreenTimeLimit-99.0.0.msi")));
+        Assert.Contains("self-update: 99.0.0 verified; no installer on this platform", File.ReadAllText(log));
     }
 
     [Fact]

@@ -35,6 +35,8 @@ public sealed class AgentRun : IAsyncDisposable
     public List<string> StubLog { get; } = [];
     public HttpClient Http { get; } = new();
 
+    public bool StubLogContains(string text) { lock (StubLog) return StubLog.Any(l => l.Contains(text)); }
+
     public AgentRun()
     {
         Directory.CreateDirectory(StateDir);
@@ -76,13 +78,13 @@ public sealed class AgentRun : IAsyncDisposable
     public void StopStub() => Stop(_stub);
 
     /// <summary>Starts the agent (and, unless asked not to, the stub) and connects the pipe.</summary>
-    public AgentRun Start(bool stub = true, int heartbeatSeconds = 1, string? internetProbeUrl = null)
+    public AgentRun Start(bool stub = true, int heartbeatSeconds = 1, string? internetProbeUrl = null, string extraArgs = "")
     {
         if (stub) StartStub();
         _agent = Start(Path.Combine(Root, "002_ScreenTimeLimitAgent/bin", Configuration, "net10.0/ScreenTimeLimit.Agent.dll"),
             $"--ScreenTimeLimit:ApiBaseUrl={StubUrl} --ScreenTimeLimit:StateDirectory={StateDir} --ScreenTimeLimit:PipeName={PipeName} " +
             $"--ScreenTimeLimit:HeartbeatSeconds={heartbeatSeconds} --ScreenTimeLimit:PairRetrySeconds=1 " +
-            $"--ScreenTimeLimit:InternetProbeUrl={internetProbeUrl ?? StubUrl}", null);
+            $"--ScreenTimeLimit:InternetProbeUrl={internetProbeUrl ?? StubUrl} {extraArgs}", null);
         _ = _pipe.RunAsync(_cts.Token);
         return this;
     }

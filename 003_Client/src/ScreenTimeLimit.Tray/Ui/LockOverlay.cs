@@ -80,7 +80,7 @@ internal sealed class LockOverlay : IDisposable
             _tick.Start();
         }
         _window.Activate();
-        _window.Invalidate();
+        _window.Refresh(); // paint now: the fade's first frame, not a blank window
     }
 
     public void Conceal()
