@@ -26,16 +26,11 @@ public sealed class HeartbeatService(
         }
         while (!stoppingToken.IsCancellationRequested)
         {
-            var wait = TimeSpan.FromSeconds(ctx.Options.HeartbeatSeconds);
             try
             {
                 if (await EnsurePairedAsync(stoppingToken) is { } device)
                 {
                     await BeatAsync(device, stoppingToken);
-                }
-                else
-                {
-                    wait = TimeSpan.FromSeconds(ctx.Options.PairRetrySeconds);
                 }
             }
             catch (Exception ex) when (ex is HttpRequestException or PairingRejectedException or TaskCanceledException
@@ -44,11 +39,11 @@ public sealed class HeartbeatService(
                 await OnFailureAsync(ex, stoppingToken);
             }
             ctx.Refresh();
-            if (ctx.Verdicts.IsReconnecting(DateTimeOffset.UtcNow))
-            {
-                wait = TimeSpan.FromSeconds(ctx.Options.ReconnectRetrySeconds);
-            }
-            await WaitAsync(wait, stoppingToken);
+            // Unpaired (no token, a refused one, or just revoked): the tray's code wakes it sooner.
+            var wait = ctx.Pairing.Current() is null ? ctx.Options.PairRetrySeconds
+                : ctx.Verdicts.IsReconnecting(DateTimeOffset.UtcNow) ? ctx.Options.ReconnectRetrySeconds
+                : ctx.Options.HeartbeatSeconds;
+            await WaitAsync(TimeSpan.FromSeconds(wait), stoppingToken);
         }
     }
 
