@@ -45,6 +45,25 @@ public sealed class AgentJobsTests
     }
 
     [Fact]
+    public async Task ACodePairing_ConsumesARefusedInstallationToken_AndStaysPairedAfterARestart()
+    {
+        await using var run = new AgentRun();
+        File.WriteAllText(Path.Combine(run.StateDir, "installation-token.txt"), "bad-token");
+        run.Start();
+        await run.WaitFor<StateMessage>(s => s.LastErrorCode == "PAIRING_REJECTED");
+        Assert.Equal(new ConnectResultMessage(true), await run.Ask<ConnectResultMessage>(new ConnectMessage(AgentRun.Code)));
+        var device = File.ReadAllText(Path.Combine(run.StateDir, "device.json"));
+
+        var since = run.Count;
+        var restartedAt = DateTimeOffset.UtcNow;
+        run.RestartAgent();
+        var after = await run.WaitFor<StateMessage>(s => s.LastSyncAt > restartedAt, since);
+
+        Assert.Equal(PairingStatus.Paired, after.Pairing);
+        Assert.Equal(device, File.ReadAllText(Path.Combine(run.StateDir, "device.json")));
+    }
+
+    [Fact]
     public async Task ConnectCodes_AreThrottledAfterFiveAttempts()
     {
         await using var run = new AgentRun().Start();
@@ -214,9 +233,14 @@ public sealed class AgentJobsTests
     {
         await using var run = await PairedAsync();
         var device = JsonDocument.Parse(File.ReadAllText(Path.Combine(run.StateDir, "device.json"))).RootElement.GetProperty("deviceId").GetString();
+        run.WritePolicy(p => p["manualBlock"] = true);
+        await run.WaitFor<StateMessage>(s => s.ParentUnlockAvailable);
+        await run.Ask<UnlockResultMessage>(new UnlockRequestMessage(await run.UnlockCodeAsync(30)));
+        await run.WaitFor<StateMessage>(s => s.ParentSessionSeconds > 0);
 
         (await run.Http.DeleteAsync($"{run.StubUrl}/devices/{device}")).EnsureSuccessStatusCode();
-        var revoked = await run.WaitFor<StateMessage>(s => s.RegistrationRevoked);
+        // The old registration's parent session goes with it.
+        var revoked = await run.WaitFor<StateMessage>(s => s.RegistrationRevoked && s.ParentSessionSeconds is null);
 
         Assert.Equal((PairingStatus.Unpaired, UiScreen.NotLinked), (revoked.Pairing, UiRouter.Route(revoked, true)));
         Assert.False(File.Exists(Path.Combine(run.StateDir, "device.json")));

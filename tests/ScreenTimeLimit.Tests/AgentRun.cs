@@ -81,15 +81,27 @@ public sealed class AgentRun : IAsyncDisposable
     public AgentRun Start(bool stub = true, int heartbeatSeconds = 1, string? internetProbeUrl = null, string extraArgs = "")
     {
         if (stub) StartStub();
-        _agent = Start(Path.Combine(Root, "002_ScreenTimeLimitAgent/bin", Configuration, "net10.0/ScreenTimeLimit.Agent.dll"),
-            $"--ScreenTimeLimit:ApiBaseUrl={StubUrl} --ScreenTimeLimit:StateDirectory={StateDir} --ScreenTimeLimit:PipeName={PipeName} " +
+        _agentArgs = $"--ScreenTimeLimit:ApiBaseUrl={StubUrl} --ScreenTimeLimit:StateDirectory={StateDir} --ScreenTimeLimit:PipeName={PipeName} " +
             $"--ScreenTimeLimit:HeartbeatSeconds={heartbeatSeconds} --ScreenTimeLimit:PairRetrySeconds=1 " +
-            $"--ScreenTimeLimit:InternetProbeUrl={internetProbeUrl ?? StubUrl} {extraArgs}", null);
+            $"--ScreenTimeLimit:InternetProbeUrl={internetProbeUrl ?? StubUrl} {extraArgs}";
+        StartAgent();
         _ = _pipe.RunAsync(_cts.Token);
         return this;
     }
 
+    private string _agentArgs = "";
+
+    private void StartAgent() =>
+        _agent = Start(Path.Combine(Root, "002_ScreenTimeLimitAgent/bin", Configuration, "net10.0/ScreenTimeLimit.Agent.dll"), _agentArgs, null);
+
     public void StopAgent() => Stop(_agent);
+
+    /// <summary>Stops the agent and starts it again on the same state folder; the pipe client reconnects.</summary>
+    public void RestartAgent()
+    {
+        StopAgent();
+        StartAgent();
+    }
 
     public Task SendAsync(object message) => _pipe.SendAsync(message);
 

@@ -31,9 +31,7 @@ public sealed class PairingService(
         var token = tokens.Read();
         if (string.IsNullOrWhiteSpace(token)) throw new PairingUnavailableException("no installation token available");
 
-        var identity = await PairWithTokenAsync(token, machine, ct);
-        Burn();
-        return identity;
+        return await PairWithTokenAsync(token, machine, ct);
     }
 
     /// <summary>
@@ -61,11 +59,14 @@ public sealed class PairingService(
         catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException) { }
     }
 
+    /// <summary>Pairs with an installation token or a code the tray sends. Either way the stored
+    /// identity consumes the installation token, or a later start would take it for a fresh install.</summary>
     public async Task<DeviceIdentity> PairWithTokenAsync(string token, MachineInfo machine, CancellationToken ct)
     {
         var response = await api.PairAsync(new PairRequest(token.Trim(), machine), ct);
         var identity = new DeviceIdentity(response.DeviceId, response.DeviceSecret, response.ChildName);
         store.Save(identity);
+        Burn();
         return identity;
     }
 }

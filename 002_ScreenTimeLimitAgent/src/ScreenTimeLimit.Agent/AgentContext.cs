@@ -18,19 +18,24 @@ public sealed class AgentContext
 
     private readonly SemaphoreSlim _heartbeatNow = new(0, 1);
 
+    /// <summary>Run on each state file before it is moved into place: on Windows the child must not
+    /// read the device secret or the unlock keys, and so make parent codes.</summary>
+    public static readonly Action<string>? Harden =
+        OperatingSystem.IsWindows() ? WindowsAcl.RestrictToSystemAndAdministrators : null;
+
     public AgentContext(IOptions<AgentOptions> options, IHttpClientFactory http, UnlockManager unlocks)
     {
         Options = options.Value;
         Unlocks = unlocks;
         Api = new RemoteApiClient(http, options);
-        var identities = new FileDeviceIdentityStore(Options.DeviceFilePath);
+        var identities = new FileDeviceIdentityStore(Options.DeviceFilePath, Harden);
         IInstallationTokenSource tokens = new FileInstallationTokenSource(Options.InstallationTokenPath);
         if (OperatingSystem.IsWindows())
         {
             tokens = new CompositeInstallationTokenSource(new RegistryInstallationTokenSource(), tokens);
         }
         Pairing = new PairingService(identities, tokens, Api, unlocks.Keys);
-        Status = new AgentStatus(new FileAgentStateStore(Options.AgentStatePath), identities.Load() is not null)
+        Status = new AgentStatus(new FileAgentStateStore(Options.AgentStatePath, Harden), identities.Load() is not null)
         {
             ComputerName = Environment.MachineName,
             ReportsAccounts = OperatingSystem.IsWindows(),

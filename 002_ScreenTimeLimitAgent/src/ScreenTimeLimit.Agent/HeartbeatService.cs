@@ -138,14 +138,16 @@ public sealed class HeartbeatService(
         ctx.Status.OnRevoked(now);
         ctx.Pairing.ForgetIdentity();
         ctx.Unlocks.Keys.Clear();
+        ctx.Unlocks.Unlock.Reset(ctx.Awake());
         ctx.Verdicts.Reset();
     }
 
     /// <summary>Waits out <paramref name="wait"/>, looking each second for a tray's request or a wake.</summary>
     private async Task WaitAsync(TimeSpan wait, CancellationToken ct)
     {
-        var until = DateTimeOffset.UtcNow + wait;
-        while (DateTimeOffset.UtcNow < until)
+        // On the awake clock: a wall clock set back must not hold the next heartbeat off.
+        var until = ctx.Awake() + wait;
+        while (ctx.Awake() < until)
         {
             if (await ctx.HeartbeatWantedAsync(TimeSpan.FromSeconds(1), ct)) return;
             if (ctx.Verdict.CheckForWake(DateTimeOffset.UtcNow, ctx.Awake()) > TimeSpan.Zero)

@@ -12,8 +12,8 @@ public sealed class UnlockManager
 {
     public UnlockManager(IOptions<AgentOptions> options)
     {
-        Keys = new FileUnlockKeyStore(options.Value.UnlockKeyPath);
-        Unlock = new ParentUnlock(Keys, new FileUnlockStateStore(options.Value.UnlockStatePath), Clock);
+        Keys = new FileUnlockKeyStore(options.Value.UnlockKeyPath, AgentContext.Harden);
+        Unlock = new ParentUnlock(Keys, new FileUnlockStateStore(options.Value.UnlockStatePath, AgentContext.Harden), Clock);
         Sync = new UnlockKeySync(Keys, Keys);
     }
 
