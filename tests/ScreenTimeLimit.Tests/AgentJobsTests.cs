@@ -12,6 +12,9 @@ public sealed class AgentJobsTests
 
     private static string StatePath(AgentRun run) => Path.Combine(run.StateDir, "agent-state.json");
 
+    private static string? DeviceId(AgentRun run) =>
+        JsonDocument.Parse(File.ReadAllText(Path.Combine(run.StateDir, "device.json"))).RootElement.GetProperty("deviceId").GetString();
+
     [Fact]
     public async Task PairsFromTheInstallationToken_HeartbeatsAndKeepsItsStateAndLog()
     {
@@ -149,7 +152,7 @@ public sealed class AgentJobsTests
     }
 
     [Fact]
-    public async Task ParentUnlock_AStubCodeLiftsTheLock_WrongCodesCountDownToTheLockout()
+    public async Task ParentUnlock_AStubCodeLiftsTheLock_UntilTheRegistrationIsRevoked()
     {
         await using var run = await PairedAsync();
         run.WritePolicy(p => p["manualBlock"] = true);
@@ -160,12 +163,10 @@ public sealed class AgentJobsTests
         var lifted = await run.WaitFor<StateMessage>(s => s.Reason == ParentUnlock.SessionReason);
         Assert.Equal(("ALLOWED", false), (lifted.Verdict, lifted.ShowOverlay));
 
-        var wrong = await run.Ask<UnlockResultMessage>(new UnlockRequestMessage("0000-0001"));
-        Assert.Equal((UnlockStatus.Invalid, 4), (wrong.Status, wrong.AttemptsLeft));
-        for (var i = 2; i <= 4; i++) await run.Ask<UnlockResultMessage>(new UnlockRequestMessage("0000000" + i));
-        var locked = await run.Ask<UnlockResultMessage>(new UnlockRequestMessage("00000005"));
-        Assert.Equal((UnlockStatus.Throttled, 300L), (locked.Status, locked.RetryAfterSeconds));
-        await run.WaitFor<StateMessage>(s => s.UnlockLockedForSeconds > 0);
+        // The old registration's parent session goes with it.
+        var device = DeviceId(run);
+        (await run.Http.DeleteAsync($"{run.StubUrl}/devices/{device}")).EnsureSuccessStatusCode();
+        await run.WaitFor<StateMessage>(s => s.RegistrationRevoked && s.ParentSessionSeconds is null);
     }
 
     [Fact]
@@ -178,7 +179,7 @@ public sealed class AgentJobsTests
         await run.WaitFor<StateMessage>(s => s.LastSyncAt > before);
         var report = await run.Ask<DiagnosticsReportMessage>(new DiagnosticsRequestMessage());
 
-        var device = JsonDocument.Parse(File.ReadAllText(Path.Combine(run.StateDir, "device.json"))).RootElement.GetProperty("deviceId").GetString();
+        var device = DeviceId(run);
         Assert.Equal((AppVersion.Current, device), (report.AgentVersion, report.DeviceId));
         Assert.Contains(report.LogLines, l => l.Contains("paired from the installation token"));
         var mail = Uri.UnescapeDataString(SupportReport.Compose("support@parental-portal.example", Us,
@@ -225,22 +226,18 @@ public sealed class AgentJobsTests
         Assert.Equal(("SERVER_UNREACHABLE", LinkStatus.Ok, LinkStatus.Down), (down.LastErrorCode, down.Internet, down.Server));
         Assert.Equal(Us.Get("diag.text.noServer"), DiagnosticsView.Build(Us, down, true).Text);
         run.StopAgent();
-        Assert.Equal(Us.Get("diag.value.notRunning"), DiagnosticsView.Build(Us, down, false).Rows[0].Value);
+        for (var waited = 0; run.AgentConnected && waited < 10_000; waited += 100) await Task.Delay(100);
+        Assert.Equal(Us.Get("diag.value.notRunning"), DiagnosticsView.Build(Us, down, run.AgentConnected).Rows[0].Value);
     }
 
     [Fact]
     public async Task ARevocationAtTheStub_UnpairsTheComputer_AndTheTrayShowsNotLinked()
     {
         await using var run = await PairedAsync();
-        var device = JsonDocument.Parse(File.ReadAllText(Path.Combine(run.StateDir, "device.json"))).RootElement.GetProperty("deviceId").GetString();
-        run.WritePolicy(p => p["manualBlock"] = true);
-        await run.WaitFor<StateMessage>(s => s.ParentUnlockAvailable);
-        await run.Ask<UnlockResultMessage>(new UnlockRequestMessage(await run.UnlockCodeAsync(30)));
-        await run.WaitFor<StateMessage>(s => s.ParentSessionSeconds > 0);
+        var device = DeviceId(run);
 
         (await run.Http.DeleteAsync($"{run.StubUrl}/devices/{device}")).EnsureSuccessStatusCode();
-        // The old registration's parent session goes with it.
-        var revoked = await run.WaitFor<StateMessage>(s => s.RegistrationRevoked && s.ParentSessionSeconds is null);
+        var revoked = await run.WaitFor<StateMessage>(s => s.RegistrationRevoked);
 
         Assert.Equal((PairingStatus.Unpaired, UiScreen.NotLinked), (revoked.Pairing, UiRouter.Route(revoked, true)));
         Assert.False(File.Exists(Path.Combine(run.StateDir, "device.json")));

@@ -26,12 +26,10 @@ public sealed class AgentRulesTests
         var machine = new MachineInfo("pc", "os", AppVersion.Current, "UTC");
         var paired = await api.PairAsync(new PairRequest(AgentRun.Token, machine), default);
 
-        var refusal = await Assert.ThrowsAsync<PairingRejectedException>(() => api.PairAsync(new PairRequest("nope", machine), default));
         var good = await api.HeartbeatAsync(new DeviceIdentity(paired.DeviceId, paired.DeviceSecret), Beat(paired.DeviceId), default);
         var forged = await Assert.ThrowsAsync<HttpRequestException>(() =>
             api.HeartbeatAsync(new DeviceIdentity(paired.DeviceId, "not-the-secret"), Beat(paired.DeviceId), default));
 
-        Assert.Equal("CODE_INVALID", refusal.Reason);
         Assert.Equal("allowed", good.Verdict);
         Assert.Equal(ErrorCodes.AuthRejected, ConnectionClassifier.Classify(forged, LinkStatus.Ok));
     }

@@ -43,7 +43,8 @@ public sealed class AgentRun : IAsyncDisposable
         WritePolicy(p => { });
         _pipe = new PipeClient(PipeName);
         _pipe.Received += m => { lock (_received) _received.Add(m); };
-        _pipe.Connected += () => _ = _pipe.SendAsync(new HelloMessage(true, false));
+        _pipe.Connected += () => { AgentConnected = true; _ = _pipe.SendAsync(new HelloMessage(true, false)); };
+        _pipe.Disconnected += () => AgentConnected = false;
     }
 
     /// <summary>Rewrites the policy from the stub's sample, changed by <paramref name="change"/>.</summary>
@@ -119,6 +120,9 @@ public sealed class AgentRun : IAsyncDisposable
         }
         lock (_received) throw new TimeoutException($"no {typeof(T).Name} came; last: {_received.OfType<StateMessage>().LastOrDefault()}");
     }
+
+    /// <summary>Whether the pipe client holds a connection to the agent, as the tray tells a running service.</summary>
+    public bool AgentConnected { get; private set; }
 
     public int Count { get { lock (_received) return _received.Count; } }
 

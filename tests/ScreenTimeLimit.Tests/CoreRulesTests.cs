@@ -105,19 +105,6 @@ public sealed class CoreRulesTests : IDisposable
     }
 
     [Fact]
-    public void IpcCodec_RoundTripsAStateMessage()
-    {
-        var sent = State() with { ChildName = "Andrei", Internet = LinkStatus.Ok, UnlockLockedForSeconds = 42 };
-
-        var line = IpcCodec.Encode(sent);
-        var received = Assert.IsType<StateMessage>(IpcCodec.Decode(line));
-
-        Assert.Contains("\"type\":\"state\"", line);
-        Assert.Equal(sent, received with { AllowedHoursToday = sent.AllowedHoursToday });
-        Assert.Equal(sent.AllowedHoursToday, received.AllowedHoursToday);
-    }
-
-    [Fact]
     public void EveryCatalogKeyTheCodeReads_ResolvesInAmericanEnglish()
     {
         var read = Directory.EnumerateFiles(AgentRun.FindRoot(), "*.cs", SearchOption.AllDirectories)

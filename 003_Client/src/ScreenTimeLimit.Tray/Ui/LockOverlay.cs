@@ -113,6 +113,8 @@ internal sealed class LockOverlay : IDisposable
     internal void OnUnlockKey(char key)
     {
         if (_state is not { ParentUnlockAvailable: true } || LockedForSeconds > 0) return;
+        // Only the eighth digit submits: a key after it must not spend another attempt on the same code.
+        var wasComplete = UnlockText.IsComplete(_typed);
         if (key == '\b' && _typed.Length > 0)
         {
             _typed = _typed.Substring(0, _typed.Length - 1);
@@ -123,11 +125,17 @@ internal sealed class LockOverlay : IDisposable
             _result = null;
         }
         _window.Invalidate();
-        if (UnlockText.IsComplete(_typed))
+        if (!wasComplete && UnlockText.IsComplete(_typed))
         {
             UnlockSubmitted?.Invoke(_typed);
         }
     }
+
+    /// <summary>The line under the code: a running lockout's countdown, else the agent's last answer.
+    /// A lockout that has run out leaves no countdown behind.</summary>
+    internal string? Answer => LockedForSeconds > 0
+        ? UnlockText.Describe(_strings, new UnlockResultMessage(UnlockStatus.Throttled, 0, LockedForSeconds, 0))
+        : _result is { Status: not UnlockStatus.Throttled } result ? UnlockText.Describe(_strings, result) : null;
 
     private long LockedForSeconds => (long)Math.Ceiling(Math.Max(0, (_lockedUntil - DateTime.UtcNow).TotalSeconds));
 
@@ -147,14 +155,9 @@ internal sealed class LockOverlay : IDisposable
         };
         if (state.ParentUnlockAvailable)
         {
-            var answer = LockedForSeconds > 0
-                ? UnlockText.Describe(_strings, new UnlockResultMessage(UnlockStatus.Throttled, 0, LockedForSeconds, 0))
-                : _result is { Status: UnlockStatus.Unlocked } unlocked
-                    ? _strings.Get("overlay.unlockUnlocked", unlocked.Minutes)
-                    : _result is { } result ? UnlockText.Describe(_strings, result) : null;
             lines.Add((_strings.Get("overlay.unlockPrompt"), Theme.Font(Weight.Medium, 15, dpi), ToColor(colors.Hint)));
             lines.Add((_typed.Length == 0 ? "____-____" : UnlockText.FormatInput(_typed), Theme.Font(Weight.Bold, 36, dpi), ToColor(colors.Text)));
-            lines.Add((answer ?? " ", Theme.Font(Weight.Regular, 15, dpi), ToColor(colors.Hint)));
+            lines.Add((Answer ?? " ", Theme.Font(Weight.Regular, 15, dpi), ToColor(colors.Hint)));
         }
         if (_showAddChild)
         {

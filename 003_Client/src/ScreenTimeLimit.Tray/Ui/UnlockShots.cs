@@ -6,7 +6,9 @@ namespace ScreenTimeLimit.Tray.Ui;
 /// <summary>
 /// Verification harness for the overlay's parent unlock panel (<c>--unlock-shots</c>): shows the
 /// overlay with an unlock offered and screenshots the first monitor in each state the child meets:
-/// empty, part typed, a wrong code, and the lockout.
+/// empty, part typed, a wrong code, the lockout, and the lockout run out. Passes when the code went
+/// out once, at the eighth digit (a ninth key and Enter after it send nothing), and no countdown
+/// is left once the lockout has run out.
 /// </summary>
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
 internal static class UnlockShots
@@ -32,10 +34,11 @@ internal static class UnlockShots
             ("typed", () => { foreach (var c in "12345") overlay.OnUnlockKey(c); }),
             ("invalid", () =>
             {
-                foreach (var c in "678") overlay.OnUnlockKey(c);
+                foreach (var c in "6789\r") overlay.OnUnlockKey(c);
                 overlay.ShowUnlockResult(strings, new UnlockResultMessage(UnlockStatus.Invalid, 3, 0, 0));
             }),
             ("throttled", () => overlay.ShowUnlockResult(strings, new UnlockResultMessage(UnlockStatus.Throttled, 0, 300, 0))),
+            ("expired", () => overlay.ShowUnlockResult(strings, new UnlockResultMessage(UnlockStatus.Throttled, 0, 1, 0))),
         };
         foreach (var (name, step) in steps)
         {
@@ -55,9 +58,11 @@ internal static class UnlockShots
             Console.WriteLine($"{name,-9} -> {file}");
         }
 
+        var expired = overlay.Answer;
         overlay.Conceal();
         var ok = submitted.SequenceEqual(["12345678"]);
         Console.WriteLine(ok ? "PASS the typed code was submitted once, at eight digits" : "FAIL submitted: " + string.Join(",", submitted));
-        return ok ? 0 : 1;
+        Console.WriteLine(expired is null ? "PASS no countdown once the lockout ran out" : "FAIL after the lockout: " + expired);
+        return ok && expired is null ? 0 : 1;
     }
 }
