@@ -164,8 +164,7 @@ public sealed class AgentJobsTests
         Assert.Equal(("ALLOWED", false), (lifted.Verdict, lifted.ShowOverlay));
 
         // The old registration's parent session goes with it.
-        var device = DeviceId(run);
-        (await run.Http.DeleteAsync($"{run.StubUrl}/devices/{device}")).EnsureSuccessStatusCode();
+        (await run.Http.DeleteAsync($"{run.StubUrl}/devices/{DeviceId(run)}")).EnsureSuccessStatusCode();
         await run.WaitFor<StateMessage>(s => s.RegistrationRevoked && s.ParentSessionSeconds is null);
     }
 
