@@ -37,9 +37,15 @@ public sealed class AgentRulesTests
     private sealed class RecordingInstaller : IUpdateInstaller
     {
         public List<string> Installed { get; } = [];
+        public Exception? Throws { get; set; }
 
         public Task<int> InstallAsync(string msiPath, CancellationToken ct)
         {
+            if (Throws is { } ex)
+            {
+                Throws = null;
+                throw ex;
+            }
             Installed.Add(File.ReadAllText(msiPath));
             return Task.FromResult(0);
         }
@@ -66,5 +72,17 @@ public sealed class AgentRulesTests
 
         Assert.Equal(UpdateOutcome.Succeeded, await Updates().ApplyAsync(offer, default));
         Assert.Equal(["the next build"], installer.Installed);
+
+        // An installer that throws (msiexec did not start) leaves the loop taking up the next offer.
+        var updates = Updates();
+        using var loop = new AgentUpdateLoopService(updates, NullLogger<AgentUpdateLoopService>.Instance);
+        await loop.StartAsync(default);
+        installer.Throws = new InvalidOperationException("msiexec did not start");
+        updates.Offer(offer with { Version = "99.0.1" });
+        for (var waited = 0; installer.Throws is not null && waited < 10_000; waited += 100) await Task.Delay(100);
+        updates.Offer(offer with { Version = "99.0.2" });
+        for (var waited = 0; installer.Installed.Count < 2 && waited < 10_000; waited += 100) await Task.Delay(100);
+        await loop.StopAsync(default);
+        Assert.Equal(["the next build", "the next build"], installer.Installed);
     }
 }

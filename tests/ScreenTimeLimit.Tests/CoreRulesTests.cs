@@ -85,6 +85,21 @@ public sealed class CoreRulesTests : IDisposable
         Assert.Equal(VerdictType.Warn, verdict.Effective(woke.AddSeconds(63), TimeSpan.FromSeconds(68)).Type);
     }
 
+    [Fact]
+    public void AFreshPairing_ForgetsTheConsolesOfThePreviousRegistration()
+    {
+        var store = new FileAgentStateStore(Path.Combine(_dir, "agent-state.json"));
+        var status = new AgentStatus(store, paired: true);
+        status.OnConsoleSubject("S-1-5-21-1-1001", "CHILD", Guid.NewGuid(), T0);
+
+        status.OnPaired("Mia", T0.AddMinutes(1));
+        status.OnConsoleSubject("S-1-5-21-1-1002", "CHILD", Guid.NewGuid(), T0.AddMinutes(2));
+
+        Assert.False(status.LimitsApply("S-1-5-21-1-1001"));
+        Assert.Null(status.ChildAtConsole("S-1-5-21-1-1001"));
+        Assert.Equal(["S-1-5-21-1-1002"], store.Load()!.AccountSubjects!.Keys);
+    }
+
     private static StateMessage State(PairingStatus pairing = PairingStatus.Paired, string reason = "") =>
         new("ALLOWED", reason, 600, 60, 3600, new AllowedHours("WINDOW", "08:00", "20:00"), null, "Europe/Berlin",
             false, false, true, T0, Pairing: pairing);

@@ -120,6 +120,7 @@ public sealed class AgentStatus
             _chosenAccount = null;
             // Fresh pairing, fresh history: reused subject mappings from a
             // previous registration would be resurrected blind.
+            _subjects.Clear();
             _state = new AgentState(PairingConfirmationShown: false, childName, null, null, null, null);
             Save(now);
         }

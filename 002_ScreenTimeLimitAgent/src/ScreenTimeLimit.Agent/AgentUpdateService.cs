@@ -139,9 +139,10 @@ public sealed class AgentUpdateLoopService(AgentUpdateService updates, ILogger<A
             {
                 log.LogInformation("self-update: {Version} -> {Outcome}", offer.Version, await updates.ApplyAsync(offer, stoppingToken));
             }
-            catch (Exception ex) when (ex is HttpRequestException or IOException or UriFormatException)
+            // A download that times out, or an installer that throws, fails this offer, not the loop.
+            catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
             {
-                log.LogWarning(ex, "self-update: {Version} could not be fetched", offer.Version);
+                log.LogWarning(ex, "self-update: {Version} could not be fetched or installed", offer.Version);
             }
         }
     }
