@@ -93,7 +93,7 @@ public sealed class AgentRun : IAsyncDisposable
     private string _agentArgs = "";
 
     private void StartAgent() =>
-        _agent = Start(Path.Combine(Root, "002_ScreenTimeLimitAgent/bin", Configuration, "net10.0/ScreenTimeLimit.Agent.dll"), _agentArgs, null);
+        _agent = Start(Path.Combine(Root, "src/ScreenTimeLimit.Agent/bin", Configuration, "net10.0/ScreenTimeLimit.Agent.dll"), _agentArgs, null);
 
     public void StopAgent() => Stop(_agent);
 
