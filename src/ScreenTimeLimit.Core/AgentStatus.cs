@@ -226,7 +226,7 @@ public sealed class AgentStatus
         {
             _connecting = false;
             _internet = internet;
-            _server = errorCode is "NO_INTERNET" or "SERVER_UNREACHABLE" or "SERVER_ERROR"
+            _server = errorCode is ErrorCodes.NoInternet or ErrorCodes.ServerUnreachable or ErrorCodes.ServerError
                 ? LinkStatus.Down
                 : LinkStatus.Ok;
             // Keep the last known policy, but remain honest about why there was no

@@ -10,12 +10,12 @@ public static class ConnectionClassifier
 {
     public static string Classify(Exception ex, LinkStatus internet)
     {
-        if (ex is PairingRejectedException) return "PAIRING_REJECTED";
-        if (internet == LinkStatus.Down) return "NO_INTERNET";
+        if (ex is PairingRejectedException) return ErrorCodes.PairingRejected;
+        if (internet == LinkStatus.Down) return ErrorCodes.NoInternet;
         if (ex is HttpRequestException { StatusCode: { } code } && (int)code >= 500)
-            return "SERVER_ERROR";
+            return ErrorCodes.ServerError;
         if (ex is HttpRequestException { StatusCode: HttpStatusCode.Unauthorized })
-            return "AUTH_REJECTED";
-        return "SERVER_UNREACHABLE";
+            return ErrorCodes.AuthRejected;
+        return ErrorCodes.ServerUnreachable;
     }
 }

@@ -107,7 +107,7 @@ public sealed record DiagnosticsView(
             PairingStatus.Connecting =>
                 new DiagnosticsRow(label, s.Get("diag.value.linking"), StatusTone.Neutral),
             // Paired with a last error means the cloud doesn't recognise the device anymore.
-            _ when state.LastErrorCode == "AUTH_REJECTED" =>
+            _ when state.LastErrorCode == ErrorCodes.AuthRejected =>
                 new DiagnosticsRow(label, s.Get("diag.value.relink"), StatusTone.Negative),
             _ => new DiagnosticsRow(label, s.Get("diag.value.linked"), StatusTone.Positive),
         };
@@ -119,7 +119,7 @@ public sealed record DiagnosticsView(
         {
             return s.Get("diag.text.serviceDown");
         }
-        if (state.LastErrorCode == "AUTH_REJECTED")
+        if (state.LastErrorCode == ErrorCodes.AuthRejected)
         {
             return s.Get("diag.text.relink");
         }
@@ -127,7 +127,7 @@ public sealed record DiagnosticsView(
         {
             return s.Get("diag.text.pairFailed");
         }
-        if (state.LastErrorCode == "NO_INTERNET" || state.Internet == LinkStatus.Down)
+        if (state.LastErrorCode == ErrorCodes.NoInternet || state.Internet == LinkStatus.Down)
         {
             return s.Get("diag.text.noInternet");
         }

@@ -8,11 +8,11 @@ public sealed class LogRingBuffer
 {
     private readonly Queue<string> _lines;
     private readonly object _gate;
-    private int capacity;
+    private readonly int _capacity;
 
     public LogRingBuffer(int capacity)
     {
-        this.capacity = capacity;
+        _capacity = capacity;
         _lines = new Queue<string>();
         _gate = new object();
     }
@@ -22,7 +22,7 @@ public sealed class LogRingBuffer
         lock (_gate)
         {
             _lines.Enqueue(LogRedactor.Redact(line));
-            while (_lines.Count > this.capacity) _lines.Dequeue();
+            while (_lines.Count > _capacity) _lines.Dequeue();
         }
     }
 

@@ -29,14 +29,9 @@ public static class TrayText
     /// was written, clamped at zero.
     public static long? Extrapolate(StateMessage state, DateTimeOffset now)
     {
-        if (state.RemainingSeconds is { } remaining) return extrapolated(remaining);
-        return null;
-
-        long extrapolated(long left)
-        {
-            var elapsed = (long)Math.Max(0, (now - state.AsOf).TotalSeconds);
-            return Math.Max(0, left - elapsed);
-        }
+        if (state.RemainingSeconds is not { } remaining) return null;
+        var elapsed = (long)Math.Max(0, (now - state.AsOf).TotalSeconds);
+        return Math.Max(0, remaining - elapsed);
     }
 
     /// Seconds until the device stops being usable, in whichever comes first: the allowance
@@ -44,11 +39,11 @@ public static class TrayText
     public static long? SecondsUntilLock(StateMessage state, DateTimeOffset now)
     {
         var remaining = Extrapolate(state, now);
-        long? untilReading = state.NextChangeAt is { } change
+        long? untilChange = state.NextChangeAt is { } change
             ? Math.Max(0, (long)(change - now).TotalSeconds)
             : null;
-        if (remaining is { } left && untilReading is { } reading) return Math.Min(left, reading);
-        return remaining ?? untilReading;
+        if (remaining is { } left && untilChange is { } next) return Math.Min(left, next);
+        return remaining ?? untilChange;
     }
 
     /// The warning notification, which tells allowed hours ending, a parent session ending and
@@ -59,7 +54,7 @@ public static class TrayText
         var key = state.Reason switch
         {
             "ALLOWED_HOURS_ENDING" => "warn.hoursToast",
-            "PARENT_SESSION" => "warn.parentToast",
+            ParentUnlock.SessionReason => "warn.parentToast",
             _ => "warn.toast",
         };
         return s.Get(key, minutes);
@@ -71,10 +66,10 @@ public static class TrayText
         if (state is null) return s.Get("tooltip.starting");
         if (!state.Connected) return s.Get("tooltip.notConnected");
         if (state.Verdict == "LOCK") return s.Get("tooltip.unavailable");
-        return s.Get(state.Reason == "PARENT_SESSION" ? "tooltip.parentUnlock" : "tooltip.timeLeft", TimeLeft(s, Extrapolate(state, now)));
+        return s.Get(state.Reason == ParentUnlock.SessionReason ? "tooltip.parentUnlock" : "tooltip.timeLeft", TimeLeft(s, Extrapolate(state, now)));
     }
 
-    private static string? _localReason(string reason) =>
+    private static string? OverlayReason(string reason) =>
         reason is "OUTSIDE_HOURS" or "LIMIT_REACHED" or "MANUAL_BLOCK" or "NO_CONNECTION"
         ? reason
         : null;
@@ -82,7 +77,7 @@ public static class TrayText
     /// The message the overlay shows, with the resume instant shown in the parent's timezone.
     public static string OverlayMessage(Strings s, string reason, DateTimeOffset? until, string timezone)
     {
-        var message = s.Get("overlay." + (_localReason(reason) ?? "generic"));
+        var message = s.Get("overlay." + (OverlayReason(reason) ?? "generic"));
         if (until is not { } instant) return message;
         var zoned = ToZone(instant, timezone);
         return message + "\n\n" + s.Get("overlay.resumeAt", zoned.ToString("HH:mm"));

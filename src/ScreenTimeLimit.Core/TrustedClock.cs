@@ -36,10 +36,10 @@ public sealed class TrustedClock
             if (_server is { } server)
             {
                 var stretch = wall - _wall;
-                if (_awake is { } backAtSync && awake >= backAtSync)
+                if (_awake is { } awakeAtSync && awake >= awakeAtSync)
                 {
                     // Running time that has moved further than the wall clock overrides it.
-                    var awakeStretch = awake - backAtSync;
+                    var awakeStretch = awake - awakeAtSync;
                     if (awakeStretch > stretch) stretch = awakeStretch;
                 }
                 return server + (stretch > TimeSpan.Zero ? stretch : TimeSpan.Zero);

@@ -36,5 +36,5 @@ public static class UiRouter
         !state.ProtectionActive || state.Reason == "NO_CONNECTION";
 
     /// The service's error codes for failures to reach the internet or the server.
-    private static bool IsConnectivityError(string? code) => code is "NO_INTERNET" or "SERVER_UNREACHABLE" or "SERVER_ERROR";
+    private static bool IsConnectivityError(string? code) => code is ErrorCodes.NoInternet or ErrorCodes.ServerUnreachable or ErrorCodes.ServerError;
 }

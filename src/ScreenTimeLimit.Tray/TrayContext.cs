@@ -121,7 +121,7 @@ public sealed class TrayContext : ApplicationContext
         // A verdict about the code just typed goes straight to the overlay.
         if (message is UnlockResultMessage result)
         {
-            RunOnUi(() => _overlay.ShowUnlockResult(_strings, result));
+            OnUi(() => _overlay.ShowUnlockResult(_strings, result));
             return;
         }
         if (_ui.IsDisposed || message is not StateMessage state) return;
@@ -134,12 +134,6 @@ public sealed class TrayContext : ApplicationContext
             });
         }
         catch (InvalidOperationException) { } // control handle gone (shutdown race)
-    }
-
-    private void RunOnUi(Action action)
-    {
-        try { if (!_ui.IsDisposed) _ui.BeginInvoke(action); }
-        catch (InvalidOperationException) { }
     }
 
     private void ApplyState(StateMessage state)

@@ -103,14 +103,14 @@ internal static class SelfTest
         // D74: six accounts scroll; the last one is reachable.
         sim.Load("choose-account-many");
         await choose.LoadAsync(manual: false);
-        var seventh = choose.Rows.Last();
-        var list = (ScrollableControl)seventh.Parent!;
+        var last = choose.Rows.Last();
+        var list = (ScrollableControl)last.Parent!;
         Check(choose.Rows.Count == 6 && list.VerticalScroll.Visible, "six accounts make the list scroll");
-        list.ScrollControlIntoView(seventh);
+        list.ScrollControlIntoView(last);
         form.Refresh();
-        Check(list.ClientRectangle.Contains(seventh.Bounds), "the last account scrolls fully into view and stays there");
-        seventh.Press();
-        Check(choose.SelectedSid == seventh.Sid
+        Check(list.ClientRectangle.Contains(last.Bounds), "the last account scrolls fully into view and stays there");
+        last.Press();
+        Check(choose.SelectedSid == last.Sid
             && Find<PrimaryButton>(b => b.Text == "Connect account").Enabled,
             "a scrolled-to account can be picked");
 

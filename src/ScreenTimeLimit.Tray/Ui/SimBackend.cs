@@ -157,7 +157,7 @@ internal sealed class SimBackend : IUiBackend
                 return Unlinked(PairingStatus.Connecting);
         }
 
-        StateMessage M(
+        StateMessage Linked(
             long? limit = 10800,
             AllowedHours? hours = null,
             string? name = "Andrei",
@@ -238,36 +238,36 @@ internal sealed class SimBackend : IUiBackend
             case "choose-account-many":
             case "choose-account-empty":
             case "choose-account-failed":
-                return M(confirmation: true, accountPending: true);
+                return Linked(confirmation: true, accountPending: true);
             // linked, child account already chosen
             case "setup-complete":
-                return M(confirmation: true);
+                return Linked(confirmation: true);
             case "home-a":
-                return M(hours: window);
+                return Linked(hours: window);
             case "home-b":
-                return M(hours: allDay);
+                return Linked(hours: allDay);
             case "home-c":
-                return M(null, hours: window);
+                return Linked(null, hours: window);
             case "home-d":
-                return M(null, hours: allDay);
+                return Linked(null, hours: allDay);
             case "home-offline":
-                return M(server: LinkStatus.Down, error: "SERVER_UNREACHABLE");
+                return Linked(server: LinkStatus.Down, error: "SERVER_UNREACHABLE");
             case "home-noname":
-                return M(name: null);
+                return Linked(name: null);
             case "home-ru":
-                return M(locale: "ru");
+                return Linked(locale: "ru");
             case "home-extra":
-                return M(7500, used: 10800, remaining: 1200);
+                return Linked(7500, used: 10800, remaining: 1200);
             case "home-extra-locked":
-                return M(7500, reason: "LIMIT_REACHED", verdict: "LOCK", used: 14700, remaining: null);
+                return Linked(7500, reason: "LIMIT_REACHED", verdict: "LOCK", used: 14700, remaining: null);
             case "diag-server":
-                return M(server: LinkStatus.Down, verdict: "LOCK", error: "SERVER_UNREACHABLE", reason: "NO_CONNECTION");
+                return Linked(server: LinkStatus.Down, verdict: "LOCK", error: "SERVER_UNREACHABLE", reason: "NO_CONNECTION");
             case "diag-internet":
-                return M(server: LinkStatus.Down, internet: LinkStatus.Down, verdict: "LOCK", error: "NO_INTERNET", reason: "NO_CONNECTION");
+                return Linked(server: LinkStatus.Down, internet: LinkStatus.Down, verdict: "LOCK", error: "NO_INTERNET", reason: "NO_CONNECTION");
             case "diag-service":
-                return M();
+                return Linked();
             case "diag-server-ru":
-                return M(server: LinkStatus.Down, verdict: "LOCK", error: "SERVER_UNREACHABLE", reason: "NO_CONNECTION", locale: "ru");
+                return Linked(server: LinkStatus.Down, verdict: "LOCK", error: "SERVER_UNREACHABLE", reason: "NO_CONNECTION", locale: "ru");
             default:
                 throw new ArgumentException($"unknown scenario '{scenario}'");
         }
