@@ -3,14 +3,13 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using ScreenTimeLimit.Agent;
 using ScreenTimeLimit.Core;
-using Sentry.Extensions.Logging;
 
 var builder = Host.CreateApplicationBuilder(args);
 var section = builder.Configuration.GetSection(AgentOptions.Section);
 builder.Services.Configure<AgentOptions>(section);
 var stateDirectory = section[nameof(AgentOptions.StateDirectory)] ?? new AgentOptions().StateDirectory;
 
-builder.Services.AddHttpClient(RemoteApiClient.ClientName, (Action<HttpClient>)(c => c.Timeout = TimeSpan.FromMinutes(20)));
+builder.Services.AddHttpClient(RemoteApiClient.ClientName, c => c.Timeout = TimeSpan.FromMinutes(20));
 builder.Services.AddHostedService<EnforcementService>();
 builder.Services.AddHostedService<NamedPipeServer>();
 builder.Services.AddHostedService<HeartbeatService>();
@@ -24,11 +23,11 @@ builder.Services.AddSingleton(logRing);
 builder.Logging.AddProvider(new AgentLogProvider(logRing, new AgentOptions { StateDirectory = stateDirectory }.LogFilePath));
 builder.Services.AddSingleton<AgentEventBridge>();
 
-builder.Services.AddWindowsService((Action<WindowsServiceLifetimeOptions>)(o => o.ServiceName = "ScreenTimeLimit.Agent"));
+builder.Services.AddWindowsService(o => o.ServiceName = "ScreenTimeLimit.Agent");
 
 // Crash reporting: errors are sent as events, warnings are kept as breadcrumbs.
 var installDirectory = AppContext.BaseDirectory;
-builder.Logging.AddSentry((Action<SentryLoggingOptions>)(o =>
+builder.Logging.AddSentry(o =>
 {
     AgentErrorReporting.Configure(
         o,
@@ -38,7 +37,7 @@ builder.Logging.AddSentry((Action<SentryLoggingOptions>)(o =>
         Path.Combine(stateDirectory, "sentry-cache"));
     o.MinimumEventLevel = LogLevel.Error;
     o.MinimumBreadcrumbLevel = LogLevel.Warning;
-}));
+});
 
 var host = builder.Build();
 host.Run();

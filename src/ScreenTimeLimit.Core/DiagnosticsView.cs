@@ -62,7 +62,7 @@ public sealed record DiagnosticsView(
         }
         return new DiagnosticsInfo(
             AgentVersion: report?.AgentVersion ?? "unknown",
-            OsVersion: report?.OsVersion ?? System.Environment.OSVersion.VersionString,
+            OsVersion: report?.OsVersion ?? Environment.OSVersion.VersionString,
             DeviceId: report?.DeviceId,
             Pairing: view.Rows[3].Value,
             Internet: view.Rows[1].Value,
@@ -70,7 +70,7 @@ public sealed record DiagnosticsView(
             AgentService: view.Rows[0].Value,
             LastSyncAt: state?.LastSyncAt,
             ErrorCodes: warnings,
-            LogLines: report?.LogLines ?? System.Array.Empty<string>());
+            LogLines: report?.LogLines ?? Array.Empty<string>());
     }
 
     public static string VersionText(Strings s, string version) => s.Get("diag.version", version);

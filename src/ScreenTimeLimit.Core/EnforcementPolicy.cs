@@ -50,7 +50,7 @@ public sealed class EnforcementPolicy(DateTimeOffset startedAt)
             return false;
         }
         _recentLogins.Add(at);
-        _recentLogins.RemoveAll(t => t < at - System.TimeSpan.FromSeconds(config.LockLoopWindowSeconds));
+        _recentLogins.RemoveAll(t => t < at - TimeSpan.FromSeconds(config.LockLoopWindowSeconds));
         if (_recentLogins.Count < config.LockLoopThreshold)
         {
             return false;
@@ -97,7 +97,7 @@ public sealed class EnforcementPolicy(DateTimeOffset startedAt)
     }
 
     public DateTimeOffset MessageEndsAt(EnforcementConfig config) =>
-        _messageFrom + System.TimeSpan.FromSeconds(config.LockMessageSeconds);
+        _messageFrom + TimeSpan.FromSeconds(config.LockMessageSeconds);
 
     private bool Explaining(DateTimeOffset now, EnforcementConfig config) => now < MessageEndsAt(config);
 }
@@ -120,7 +120,7 @@ public sealed class EnforcementSettingsProvider(string stateDirectory, Enforceme
     public EnforcementSettings Read()
     {
         var lockTest = File.Exists(LockTestPath)
-            && File.ReadAllText(LockTestPath).Trim().Equals("LOCK", System.StringComparison.OrdinalIgnoreCase);
+            && File.ReadAllText(LockTestPath).Trim().Equals("LOCK", StringComparison.OrdinalIgnoreCase);
         return new EnforcementSettings(ReadConfig(), File.Exists(SafeModePath), lockTest);
     }
 
@@ -153,7 +153,7 @@ public sealed class EnforcementSettingsProvider(string stateDirectory, Enforceme
             using var doc = JsonDocument.Parse(json);
             var hasMode = doc.RootElement.ValueKind == JsonValueKind.Object
                 && doc.RootElement.EnumerateObject().Any(
-                    p => p.Name.Equals("enforcementMode", System.StringComparison.OrdinalIgnoreCase));
+                    p => p.Name.Equals("enforcementMode", StringComparison.OrdinalIgnoreCase));
             return hasMode ? parsed : parsed with { Mode = buildMode };
         }
         catch (JsonException)

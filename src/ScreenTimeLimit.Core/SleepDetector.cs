@@ -12,8 +12,6 @@ public sealed class SleepDetector
     private DateTimeOffset? _lastWall;
     private TimeSpan _lastAwake;
 
-    public SleepDetector() { }
-
     /// <param name="wall">Local clock, which a sleep moves.</param>
     /// <param name="awake">Running time, which a sleep does not.</param>
     /// <returns>The sleep just observed, or zero for an ordinary tick.</returns>

@@ -12,8 +12,6 @@ public sealed class TrustedClock
     private DateTimeOffset _wall;
     private TimeSpan? _awake;
 
-    public TrustedClock() { }
-
     /// <param name="serverTime">The server clock.</param>
     /// <param name="wallAtSync">The local clock at the same moment.</param>
     /// <param name="awakeAtSync">Running time at the same moment, or <c>null</c> where the caller

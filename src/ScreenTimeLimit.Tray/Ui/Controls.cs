@@ -65,12 +65,12 @@ internal sealed class SecondaryButton : UiControl
     protected override void OnMouseEnter(EventArgs e) { _hover = true; Invalidate(); base.OnMouseEnter(e); }
     protected override void OnMouseLeave(EventArgs e) { _hover = false; Invalidate(); base.OnMouseLeave(e); }
     protected override void OnEnabledChanged(EventArgs e) { Invalidate(); base.OnEnabledChanged(e); }
-    protected override bool IsInputKey(System.Windows.Forms.Keys keyData) =>
-        keyData is System.Windows.Forms.Keys.Enter or System.Windows.Forms.Keys.Space
+    protected override bool IsInputKey(Keys keyData) =>
+        keyData is Keys.Enter or Keys.Space
                || base.IsInputKey(keyData);
-    protected override void OnKeyDown(System.Windows.Forms.KeyEventArgs e)
+    protected override void OnKeyDown(KeyEventArgs e)
     {
-        if (e.KeyCode is System.Windows.Forms.Keys.Enter or System.Windows.Forms.Keys.Space)
+        if (e.KeyCode is Keys.Enter or Keys.Space)
         {
             OnClick(EventArgs.Empty);
             e.Handled = true;

@@ -126,6 +126,6 @@ internal sealed class PipeBackend : IUiBackend
     private static async Task<T?> WithTimeout<T>(Task<T> task, T? fallback = default, TimeSpan? timeout = null)
     {
         var winner = await Task.WhenAny(task, Task.Delay(timeout ?? ReplyTimeout));
-        return winner == (Task)task ? await task : fallback;
+        return winner == task ? await task : fallback;
     }
 }
