@@ -8,7 +8,7 @@ using ScreenTimeLimit.Core.Models;
 namespace ScreenTimeLimit.Agent;
 
 /// <summary>
-/// Self-update (PRD §16): an offer newer than this build is downloaded into the update folder, its
+/// Self-update: an offer newer than this build is downloaded into the update folder, its
 /// size and SHA-256 checked, and handed to the installer once no other installation runs. A Store
 /// install never updates itself, nor does one with self-update off, nor one offered over plain http
 /// unless that is allowed.

@@ -8,7 +8,7 @@ using ScreenTimeLimit.Core;
 namespace ScreenTimeLimit.Agent;
 
 /// <summary>
-/// Inspects the current internet status (PRD §10.1–10.2).
+/// Inspects the current internet status.
 /// A local NIC with no IP address cannot reach <c>msftconnecttest.com</c>, so no connectivity is
 /// decided without any traffic; otherwise one request is made and successfully contacting the host
 /// <b>and getting a response</b> counts — whatever the status code or body — as reachable.

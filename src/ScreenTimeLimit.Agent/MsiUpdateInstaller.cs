@@ -5,13 +5,13 @@ using ScreenTimeLimit.Core;
 
 namespace ScreenTimeLimit.Agent;
 
-/// <summary>Hands the new package to <c>msiexec</c> (PRD §16.1) and waits for it.</summary>
+/// <summary>Hands the new package to <c>msiexec</c> and waits for it.</summary>
 [SupportedOSPlatform("windows")]
 internal sealed class MsiUpdateInstaller(ILogger log, string updateDirectory) : IUpdateInstaller
 {
     public async Task<int> InstallAsync(string msiPath, CancellationToken ct)
     {
-        TrayLauncher.StopAll(); // the assemblies are in use while the tray runs (PRD §16.1, §16.4)
+        TrayLauncher.StopAll(); // the assemblies are in use while the tray runs
 
         var msiexecLog = Path.Combine(updateDirectory, "msiexec.log");
         var psi = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "msiexec.exe")) { UseShellExecute = false, CreateNoWindow = true };

@@ -7,7 +7,7 @@ namespace ScreenTimeLimit.Agent;
 /// <summary>
 /// Reads the activation token from and consumes it out of the agent's machine-wide <c>HKLM</c> key.
 /// The key is ACL'd by the installer (SYSTEM / administrators full control) and caches nothing, so a value
-/// written during an online install is seen by the already-running service (Operating Guide §2).
+/// written during an online install is seen by the already-running service.
 /// </summary>
 [SupportedOSPlatform("windows")]
 public sealed class RegistryInstallationTokenSource : IInstallationTokenSource

@@ -6,7 +6,7 @@ using System.Security.Principal;
 namespace ScreenTimeLimit.Agent;
 
 /// <summary>
-/// Creates the agent↔tray pipe (PRD §11.1): authenticated users may read and write, SYSTEM and the local
+/// Creates the agent↔tray pipe: authenticated users may read and write, SYSTEM and the local
 /// administrators have full control.
 /// </summary>
 [SupportedOSPlatform("windows")]

@@ -58,7 +58,7 @@ internal static class SystemProbe
 
     public static string OsVersion => RuntimeInformation.OSDescription;
 
-    /// <summary>IANA time zone identifier of the local zone (PRD §5.1).</summary>
+    /// <summary>IANA time zone identifier of the local zone.</summary>
     public static string IanaTimeZone()
     {
         var local = TimeZoneInfo.Local;
@@ -69,7 +69,7 @@ internal static class SystemProbe
         return TimeZoneInfo.TryConvertWindowsIdToIanaId(local.Id, out var iana) ? iana : local.Id;
     }
 
-    /// <summary>Whether the console user is an administrator, from the group check and the token's elevation type (PRD §5.2).</summary>
+    /// <summary>Whether the console user is an administrator, from the group check and the token's elevation type.</summary>
     public static bool ConsoleUserIsAdmin()
     {
         var session = WTSGetActiveConsoleSessionId();
@@ -102,7 +102,7 @@ internal static class SystemProbe
         return (TokenElevation)elevation;
     }
 
-    /// <summary>The console user's SID, read from the session's user token (PRD §5.4); null when no user is logged on.</summary>
+    /// <summary>The console user's SID, read from the session's user token; null when no user is logged on.</summary>
     public static string? ConsoleUserSid()
     {
         var session = WTSGetActiveConsoleSessionId();

@@ -4,6 +4,6 @@ namespace ScreenTimeLimit.Agent;
 
 internal static class ThisAssembly
 {
-    /// <summary>First three numeric segments of the assembly version (PRD §13.2).</summary>
+    /// <summary>First three numeric segments of the assembly version.</summary>
     public static string Version => Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "0.0.0";
 }

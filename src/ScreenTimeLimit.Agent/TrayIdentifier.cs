@@ -32,7 +32,7 @@ internal static class TrayIdentifier
 
     /// <param name="requiredTrayExe">
     /// The full path the connected process must have; null accepts any process in an accepted session —
-    /// only a pipe no one will ever hand to a child (the online installation's bridge, PRD §11.1).
+    /// only a pipe no one will ever hand to a child (the online installation's bridge).
     /// </param>
     public static Func<NamedPipeServerStream, int?> For(string? requiredTrayExe) => pipe =>
     {

@@ -7,7 +7,7 @@ using ScreenTimeLimit.Core;
 namespace ScreenTimeLimit.Agent;
 
 /// <summary>
-/// Starts the tray app in the active console session (PRD §11.1) under the console user's own token,
+/// Starts the tray app in the active console session under the console user's own token,
 /// on the interactive desktop.
 /// </summary>
 [SupportedOSPlatform("windows")]
@@ -46,7 +46,7 @@ internal static class TrayLauncher
 
     public static void StopAll() => ProcessStopper.StopAll(TrayProcessName);
 
-    /// <summary>Whether a tray process already runs in the active console session, so the update bridge is delivered and not launched again (PRD §16.1).</summary>
+    /// <summary>Whether a tray process already runs in the active console session, so the update bridge is delivered and not launched again.</summary>
     public static bool IsRunningInActiveSession()
     {
         var session = WTSGetActiveConsoleSessionId();

@@ -4,7 +4,7 @@ using ScreenTimeLimit.Core.Models;
 
 namespace ScreenTimeLimit.Agent;
 
-/// <summary>Logs state changes and keeps the verdict↔lock pairing honest (PRD §12).</summary>
+/// <summary>Logs state changes and keeps the verdict↔lock pairing honest.</summary>
 public sealed class VerdictApplier(ILogger<VerdictApplier> log)
 {
     private VerdictType _lastVerdict;

@@ -9,7 +9,7 @@ using ScreenTimeLimit.Core.Models;
 namespace ScreenTimeLimit.Agent;
 
 /// <summary>
-/// Lists the local Windows accounts that are supervision targets (PRD §5.4), read through `NetUserEnum`
+/// Lists the local Windows accounts that are supervision targets, read through `NetUserEnum`
 /// level 20, which is read-only and has no SAM side effects. Whether an account is hidden from the sign-in
 /// screen (`SpecialAccounts\UserList`) is part of the person-account check.
 /// </summary>
@@ -59,7 +59,7 @@ internal static class WindowsAccountsProbe
     }
 
     /// Accounts the operating system hides from its own sign-in screen: value 0 under
-    /// <c>SpecialAccounts\UserList</c> (PRD §5.4). Other values (1 = explicitly shown) are visible accounts.
+    /// <c>SpecialAccounts\UserList</c>. Other values (1 = explicitly shown) are visible accounts.
     private static HashSet<string> HiddenFromSignIn()
     {
         var hidden = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -88,7 +88,7 @@ internal static class WindowsAccountsProbe
         return slash >= 0 ? fq[(slash + 1)..] : fq;
     }
 
-    /// One enumeration entry: name, full name, flags, numeric user id (PRD §5.4 account facts).
+    /// One enumeration entry: name, full name, flags, numeric user id.
     private static IEnumerable<(string Name, string FullName, int Flags, int UserId)> EnumerateUsers()
     {
         var resume = 0;

@@ -3,7 +3,7 @@ using System.Runtime.Versioning;
 
 namespace ScreenTimeLimit.Agent;
 
-/// <summary>Restricts the installation directory the way the installer does (PRD §15.3): SYSTEM and the local administrators keep full control.</summary>
+/// <summary>Restricts the installation directory the way the installer does: SYSTEM and the local administrators keep full control.</summary>
 [SupportedOSPlatform("windows")]
 internal static class WindowsAcl
 {

@@ -4,8 +4,8 @@ using ScreenTimeLimit.Core.Models;
 namespace ScreenTimeLimit.Core;
 
 /// <summary>
-/// Last-known agent state – v0.2 fills LastResponse/LastSyncAt/LastError*
-/// from heartbeat; v0.4 adds RegistrationRevoked. Bumping
+/// Last-known agent state – the heartbeat fills LastResponse/LastSyncAt/LastError*,
+/// a revocation sets RegistrationRevoked. Bumping
 /// <see cref="SchemaVersion"/> for incompatible changes.
 /// </summary>
 public sealed record AgentState(

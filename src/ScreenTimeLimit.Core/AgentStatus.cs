@@ -181,7 +181,7 @@ public sealed class AgentStatus
     /// <summary>
     /// Heartbeat round-trip succeeded: state + timestamp stored. DTO, not
     /// signing: state may be stored even as inactive – on the on-prem agent no
-    /// local enforcement runs (that's v0.6), but the parent should still see
+    /// local enforcement runs, but the parent should still see
     /// the last viewed state.
     /// </summary>
     public void OnHeartbeatSuccess(HeartbeatResponse response, DateTimeOffset now)

@@ -5,7 +5,7 @@ namespace ScreenTimeLimit.Core;
 /// <summary>
 /// What the tray's "Check status" page shows. <see cref="DiagnosticsInfo"/> is the
 /// same data as plain text — kept for the support export
-/// (SUPPORT_CONFIRMATION_PACK §4) — but <see cref="Build"/> turns it into the page's
+/// — but <see cref="Build"/> turns it into the page's
 /// two parts: the plain-language summary and the list of checks behind it.
 /// Everything is derived from state already stored for the other screens and in the
 /// diagnostics package: no collectors, no personal data.
@@ -44,7 +44,7 @@ public sealed record DiagnosticsView(
             : new DiagnosticsView(false, s.Get("diag.ok.title"), s.Get("diag.ok.text"), rows);
     }
 
-    /// <summary>The last throw-over's diagnostics as a support ticket: what the
+    /// <summary>The diagnostics as a support ticket: what the
     /// status window shows, plus the raw values (version, sync time) and the
     /// warnings it alerts on — the rows are display text, unparseable to a backoffice.</summary>
     public static DiagnosticsInfo Info(Strings s, StateMessage? state,

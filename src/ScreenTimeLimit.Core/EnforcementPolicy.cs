@@ -9,7 +9,7 @@ using ScreenTimeLimit.Core.Models;
 namespace ScreenTimeLimit.Core;
 
 /// <summary>
-/// Turns the daily verdict into what the agent may DO about it this cycle (PLAN §16).
+/// Turns the daily verdict into what the agent may DO about it this cycle.
 /// ONLY <see cref="VerdictType.Lock"/> may ever cause a lock: Unknown (no policy yet)
 /// and Grace never lock. <see cref="EnforcementDecision.None"/>
 /// means "do what you always did" — the service's push-model logout stays
@@ -107,7 +107,7 @@ public sealed class EnforcementPolicy(DateTimeOffset startedAt)
 public sealed class EnforcementSettingsProvider(string stateDirectory, EnforcementMode buildMode = EnforcementMode.Monitor)
 {
     // Web names + enums as strings: agent.local.json is where a tech switches
-    // monitor→enforce, and echo's serializer writes the C# names ("Monitor").
+    // monitor→enforce, and a serializer writes the C# names ("Monitor").
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
     {
         Converters = { new JsonStringEnumConverter(JsonNamingPolicy.CamelCase) },

@@ -49,7 +49,7 @@ public sealed record HomeView(
             DeviceStatusTone: tone);
     }
 
-    /// "1 godz. 5 min", "35 min", "2 godz." — the compact form.
+    /// "1 h 5 min", "35 min", "2 h" — the compact form.
     public static string Duration(Strings s, long seconds, bool roundUp = false)
     {
         var total = Math.Max(0, seconds);

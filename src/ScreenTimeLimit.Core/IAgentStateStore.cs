@@ -1,8 +1,8 @@
 namespace ScreenTimeLimit.Core;
 
 /// <summary>Reads and persists the agent's <see cref="AgentState"/> as a separate
-/// machine-wide state file (spec §5.5/§5.7) — no required schedule-canonical field
-/// lives in this file (state-safety §1).</summary>
+/// machine-wide state file — no required schedule-canonical field
+/// lives in this file.</summary>
 public interface IAgentStateStore
 {
     /// <summary>Missing, unreadable, malformed, or oversized (>1 MB) states fall back to

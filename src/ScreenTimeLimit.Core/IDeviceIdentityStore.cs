@@ -1,6 +1,6 @@
 namespace ScreenTimeLimit.Core;
 
-/// <summary>Local-only device identity storage (spec §1 Data Governance / §5.3 / §5.5):
+/// <summary>Local-only device identity storage:
 /// the machine-bound DPAPI-LocalMachine storage, stored in ProgramData with explicit
 /// machine-wide NTFS DACLs — never roaming or exportable.</summary>
 public interface IDeviceIdentityStore

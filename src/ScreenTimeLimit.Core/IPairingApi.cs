@@ -2,8 +2,8 @@ using ScreenTimeLimit.Core.Models;
 
 namespace ScreenTimeLimit.Core;
 
-/// <summary>The one unauthenticated call the agent is permitted (spec §7.1) — carries the
-/// installation token (claim tokens are deliberately NOT implemented; spec §7.1 note)
+/// <summary>The one unauthenticated call the agent is permitted — carries the
+/// installation token (claim tokens are deliberately NOT implemented)
 /// and sends NOTHING else.</summary>
 public interface IPairingApi
 {

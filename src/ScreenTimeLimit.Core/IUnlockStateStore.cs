@@ -2,7 +2,7 @@ namespace ScreenTimeLimit.Core;
 
 /// <summary>Reads and persists the canonical <see cref="UnlockState"/> — the SOLE owner of
 /// the user-unlock policies from <c>POST /v1/unlock</c>/<c>POST /v1/lock</c>, DPAPI-protected
-/// (the same protection as the device identity — spec §8.2/§11.4).</summary>
+/// (the same protection as the device identity).</summary>
 public interface IUnlockStateStore
 {
     /// <summary>Missing, unreadable, malformed, oversized, unknown status, or a non-positive
@@ -19,7 +19,7 @@ public enum UnlockStatus
     Malformed,
     Throttled,
     /// <summary>Feature disabled on this device (missing/corrupt/rotated-away key) — reported
-    /// locally (Holder uses it to fail closed); NEVER a non-blocking state (spec §11.4).</summary>
+    /// locally (the lock stays closed); NEVER a non-blocking state.</summary>
     Unavailable,
     NoChild,
 }

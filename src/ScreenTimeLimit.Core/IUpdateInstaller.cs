@@ -1,9 +1,9 @@
 namespace ScreenTimeLimit.Core;
 
 /// <summary>
-/// Spec §7.2 / §12 Q4 — runs an authenticode-verified MSI silently as a child
+/// Runs an authenticode-verified MSI silently as a child
 /// process (msiexec /i ... /t {tag} /qn) and returns its exit code. The
-/// authenticode verification happens in the Unit 6 heartbeat-loop service,
+/// authenticode verification happens in the update service,
 /// before this is ever called — this interface is just the process-runner seam.
 /// </summary>
 public interface IUpdateInstaller

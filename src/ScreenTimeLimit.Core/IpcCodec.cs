@@ -52,7 +52,7 @@ public static class IpcCodec
 
     private static string WireType(Type t) => t.Name switch
     {
-        // Protocol.md §1 wire names - lower-camel. JsonStringEnumConverter handles enum values elsewhere.
+        // Wire names - lower-camel. JsonStringEnumConverter handles enum values elsewhere.
         "StateMessage" => "state",
         "ConnectResultMessage" => "connectResult",
         "LockMessage" => "lock",

@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace ScreenTimeLimit.Core;
 
-/// <summary>Helper vəziyyəti (Agent -> UI).</summary>
+/// <summary>The agent's state (Agent -> UI).</summary>
 public sealed record StateMessage(
     string        Verdict,
     string        Reason,
@@ -34,10 +34,10 @@ public sealed record StateMessage(
     string?       ChildAccountName = null,
     string?       ComputerName = null,
     bool          RegistrationRevoked = false);
-/// <summary>Helper kilid pəncərəsini göstərməyi xahiş edir (Agent -> UI).</summary>
+/// <summary>Asks the tray to lock the workstation (Agent -> UI).</summary>
 public sealed record LockMessage;
 
-/// <summary>Bir OS hesabı seçimi üçün üzv (Agent → UI).</summary>
+/// <summary>One OS account to choose from (Agent → UI).</summary>
 public sealed record AccountOption(string Sid, string Name, bool Administrator);
-/// <summary>Helper-dən cavab: OS hesablarının siyahısı (Agent → UI).</summary>
+/// <summary>The agent's answer: the list of OS accounts (Agent → UI).</summary>
 public sealed record AccountsMessage(bool Ok, IReadOnlyList<AccountOption> Accounts);

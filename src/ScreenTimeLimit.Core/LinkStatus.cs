@@ -1,6 +1,6 @@
 namespace ScreenTimeLimit.Core;
 
-/// <summary>Link health (spec §4.2) — orthogonal to pairing status.</summary>
+/// <summary>Link health — orthogonal to pairing status.</summary>
 public enum LinkStatus
 {
     Unknown,

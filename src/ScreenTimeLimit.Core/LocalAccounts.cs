@@ -1,7 +1,7 @@
 namespace ScreenTimeLimit.Core;
 
-// A local Windows account the user can sign into (Account Assistant): the API names the accounts
-// on the bracelet and forwards the PIN, the agent signs in (LogonUserW). Pure policy - which
+// A local Windows account the child can be assigned: the agent lists the accounts for the
+// tray's account choice and reports them with the heartbeat. Pure policy - which
 // accounts count (human, not the service accounts) and how they're named.
 public static class LocalAccounts
 {

@@ -1,8 +1,8 @@
 namespace ScreenTimeLimit.Core;
 
 // The child-tray lock curtain's fade-in through the gray palette: 1.5 s
-// from Start to End. The app mirrors the
-// translation in XAML animations; the vectors are the contract.
+// from Start to End. The tray's lock overlay paints it frame by
+// frame; the vectors are the contract.
 public readonly record struct Rgb(byte R, byte G, byte B);
 
 public readonly record struct LockScreenColors(Rgb Background, Rgb Text, Rgb Hint);
@@ -14,7 +14,7 @@ public static class LockScreenFade
     public static readonly Rgb Start = new(174, 179, 185);
     public static readonly Rgb End = new(74, 80, 88);
 
-    // The LOCK_SCREEN_STYLE pair, part of the same curtain: the message
+    // The text pair, part of the same curtain: the message
     // #E9EDF3, the priority hint #D5D9DE; both fade in from the background
     // over the same curve.
     public static readonly Rgb TextColor = new(233, 237, 243);

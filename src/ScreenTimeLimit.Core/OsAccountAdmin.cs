@@ -1,8 +1,8 @@
 namespace ScreenTimeLimit.Core;
 
-// Device-wide reachability of the remote OS-account unlock (1.23.1): remote
+// Device-wide reachability of the remote OS-account unlock: remote
 // unlock resolves an OS password against the selected account and signs in
-// against the device's DESKTOP (`WinSta0\Default`, `LOCK_SCREEN_STYLE.md`), so it also does what
+// against the device's DESKTOP (`WinSta0\Default`), so it also does what
 // typing that password at the sign-in screen does - switch to the account's
 // session. An administrator is exactly who can do that on their own (sign-in screen, Win+L);
 // a standard account can only sign into a desktop of their own, so neither the

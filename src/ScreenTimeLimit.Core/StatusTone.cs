@@ -1,7 +1,7 @@
 namespace ScreenTimeLimit.Core;
 
 /// <summary>
-/// Per-control color mapping (handoff.md): the
+/// Per-control color mapping: the
 /// traffic-light emoji convention is intentionally NOT reproduced.
 /// </summary>
 public enum StatusTone

@@ -5,7 +5,7 @@ public enum UiScreen
     Starting,
     Connecting,
     /// <summary>Unpaired normal launch shows setup, never
-    /// pairing (product-hardening Unit 3) — Resume/Cancel are reachable back doors INTO
+    /// pairing — Resume/Cancel are reachable back doors INTO
     /// Pairing from here.</summary>
     NotLinked,
     Pairing,

@@ -66,7 +66,7 @@ public sealed class FileUnlockKeyStore : IUnlockKeyStore, IUnlockKeySink
         }
     }
 
-    /// <summary>Forget every key the family owns. The cabinet reverts to plain timed access.</summary>
+    /// <summary>Forget every key the family owns. The computer reverts to plain timed access.</summary>
     public void Clear()
     {
         lock (_gate)

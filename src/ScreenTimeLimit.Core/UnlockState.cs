@@ -7,7 +7,7 @@ namespace ScreenTimeLimit.Core;
 public sealed record PendingClaim(string Id, string Code, Guid ChildId, DateTimeOffset EnteredAt, int Minutes);
 
 /// <summary>
-/// Everything the applet must remember if it dies mid-unlock: the single local truth over the
+/// Everything the agent must remember if it dies mid-unlock: the single local truth over the
 /// grace offset and the lockout level.
 /// </summary>
 public sealed record UnlockState(

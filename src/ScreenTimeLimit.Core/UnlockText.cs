@@ -1,7 +1,7 @@
 namespace ScreenTimeLimit.Core;
 
 /// <summary>
-/// The eight-digit code, formatted and read back for a child standing at the cabinet.
+/// The eight-digit code, formatted and read back for a child standing at the computer.
 /// Presentation lives in Core so it is testable; WinForms only paints it.
 /// </summary>
 public static class UnlockText

@@ -3,7 +3,7 @@ using ScreenTimeLimit.Core.Models;
 namespace ScreenTimeLimit.Core;
 
 /// <summary>
-/// Cabinet client: heartbeat verdict state machine.
+/// Heartbeat verdict state machine.
 /// On startup there is no verdict, so the startup verdict is returned.
 /// Once a verdict is obtained, a connection failure is tolerated for a grace period; beyond
 /// that the verdict fails closed, unless a wake's reconnect window is still open.
@@ -42,7 +42,7 @@ public sealed class VerdictState
 
     /// <summary>Forget the last verdict and the last contact.</summary>
     /// <remarks>
-    /// Used when this cabinet is put back into unpaired mode. After a reset there is no
+    /// Used when this computer is put back into unpaired mode. After a reset there is no
     /// verdict at all yet, so <see cref="Current"/> returns the startup verdict: it checks
     /// <c>_last == null</c> first.
     /// </remarks>

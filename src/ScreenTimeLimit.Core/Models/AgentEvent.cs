@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace ScreenTimeLimit.Core.Models;
 
-/// <summary>An account-security event reported to the super parent (CONTEXT D8).</summary>
+/// <summary>An account-security event reported to the super parent.</summary>
 public sealed record AgentEvent(string Kind, DateTimeOffset At, IReadOnlyDictionary<string, string>? Details = null);
 
 /// <summary>A batch of agent events sent to the server.</summary>

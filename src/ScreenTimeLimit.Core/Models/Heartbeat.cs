@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace ScreenTimeLimit.Core.Models;
 
-/// <summary>POST /devices/{id}/heartbeat (API_CONTRACT.md#2): liveness and policy poll.</summary>
+/// <summary>POST /devices/{id}/heartbeat: liveness and policy poll.</summary>
 public sealed record HeartbeatRequest(
     Guid DeviceId,
     bool SessionActive,
@@ -19,8 +19,8 @@ public sealed record HeartbeatRequest(
     IReadOnlyList<HeldUnlockKey>? HeldUnlockKeys = null,
     IReadOnlyList<ParentUnlockClaim>? ParentUnlocks = null);
 
-/// <summary>The interactive console user's OS account SID — the HKCU hive key (CONTEXT D13).</summary>
+/// <summary>The interactive console user's OS account SID — the HKCU hive key.</summary>
 public sealed record ConsoleAccount(string Sid);
 
-/// <summary>An OS account on the device; <see cref="Administrator"/> is informational only (D2/D14).</summary>
+/// <summary>An OS account on the device; <see cref="Administrator"/> is informational only.</summary>
 public sealed record OsAccount(string Sid, string Name, bool Administrator);

@@ -5,10 +5,10 @@ namespace ScreenTimeLimit.Core.Models;
 [JsonConverter(typeof(UpperSnakeCaseEnumConverter<InstallChannel>))]
 public enum InstallChannel
 {
-    /// <summary>The classic MSI / admin install — may also run the updater
-    /// (protocol.md §2). Wire/lower form "msi".</summary>
+    /// <summary>The classic MSI / admin install — may also run the updater.
+    /// Wire form "MSI".</summary>
     Msi,
-    /// <summary>The Microsoft Store install — no host-side updater, ever
-    /// (protocol.md §2). Wire/lower form "store".</summary>
+    /// <summary>The Microsoft Store install — no host-side updater, ever.
+    /// Wire form "STORE".</summary>
     Store,
 }

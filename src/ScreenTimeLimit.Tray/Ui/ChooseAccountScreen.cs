@@ -3,8 +3,8 @@ using ScreenTimeLimit.Core;
 
 namespace ScreenTimeLimit.Tray.Ui;
 
-/// Escolher a conta Windows da criança. Lista as contas locais sem pré-selecionar
-/// nenhuma (a criança precisa reconhecer o nome dela antes de conectar).
+/// Choosing the child's Windows account. Lists the local accounts without preselecting
+/// any (the child has to recognise their own name before connecting).
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
 internal sealed class ChooseAccountScreen : ScreenView
 {
@@ -19,7 +19,7 @@ internal sealed class ChooseAccountScreen : ScreenView
     private readonly Panel _list;
     private readonly TextBlock _stateTitle;
     private readonly TextBlock _stateText;
-    // A nota de aviso só aparece quando a conta escolhida é administradora.
+    // The warning note only shows when the chosen account is an administrator.
     private readonly WarningNote _warning = new();
     private readonly QuietLink _howTo;
     private readonly TextBlock _note;
@@ -29,8 +29,8 @@ internal sealed class ChooseAccountScreen : ScreenView
     private readonly FinishLaterDialog _dialog;
 
     private IReadOnlyList<AccountOption> _accounts = Array.Empty<AccountOption>();
-    // Estado da leitura das contas: carregando, pronta (com lista ou vazia) ou falha.
-    // Só "pronta" habilita a conexão.
+    // Where reading the accounts stands: loading, ready (with a list or empty) or failed.
+    // Only "ready" enables connecting.
     private Load _load;
     private string? _selected;
     private bool _refreshing;
@@ -55,7 +55,7 @@ internal sealed class ChooseAccountScreen : ScreenView
         _refresh.Click += (_, _) => LoadAsync(manual: true);
         _warning.BackColor = BackColor;
 
-        // O diálogo cobre a tela inteira e começa oculto.
+        // The dialog covers the whole screen and starts hidden.
         _dialog = new FinishLaterDialog(host) { Visible = false };
         _dialog.Closed += () =>
         {
@@ -73,7 +73,7 @@ internal sealed class ChooseAccountScreen : ScreenView
         _dialog.Visible = false;
         _selected = null;
         _submitErrorKey = null;
-        // Sempre recarrega ao abrir: uma conta criada há pouco aparece.
+        // Always reloads on opening: an account created a moment ago shows up.
         LoadAsync(manual: false);
     }
 
@@ -88,16 +88,16 @@ internal sealed class ChooseAccountScreen : ScreenView
     public void Select(string sid)
     {
         _selected = sid;
-        // Recomeçar a escolha limpa a mensagem anterior.
+        // Starting the choice over clears the previous message.
         _submitErrorKey = null;
         Bind();
         DoLayout();
     }
 
-    /// Consulta as contas locais deste computador. Só a leitura silenciosa
-    /// (<paramref name="manual"/> false) volta ao estado de carregamento; a manual
-    /// (o botão "Atualizar") mantém a lista à vista. Duas chamadas simultâneas
-    /// compartilham um único pedido.
+    /// Asks for this computer's local accounts. Only the silent read
+    /// (<paramref name="manual"/> false) goes back to the loading state; the manual one
+    /// (the "Refresh" button) keeps the list in view. Two calls at the same time
+    /// share a single request.
     public Task LoadAsync(bool manual)
     {
         _inflight ??= LoadCoreAsync(manual);
@@ -123,14 +123,14 @@ internal sealed class ChooseAccountScreen : ScreenView
         {
             _accounts = result.Accounts.OrderBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
             _load = Load.Ready;
-            // Uma escolha que sumiu da lista é descartada.
+            // A choice that dropped out of the list is discarded.
             if (_selected is not null && _accounts.All(a => a.Sid != _selected)) _selected = null;
             RebuildRows();
         }
         else
         {
-            // A falha sempre gera a nota; só troca o estado quando a lista ainda não
-            // estava pronta, para não apagar o que já foi carregado.
+            // A failure always gives the note; it only changes the state while the list was not
+            // ready yet, so as not to wipe what was already loaded.
             _refreshFailed = true;
             if (_load != Load.Ready) _load = Load.Failed;
         }
@@ -153,11 +153,11 @@ internal sealed class ChooseAccountScreen : ScreenView
             case "ACCOUNT_ASSIGNED" or "ACCOUNT_NOT_FOUND":
                 _submitErrorKey = "choose.failedGone";
                 _selected = null;
-                // Re-lista de forma assíncrona: a tela não fica presa a um pedido lento.
+                // Re-lists asynchronously: the screen is not held up by a slow request.
                 _ = LoadAsync(manual: true);
                 break;
             case "CHILD_ACCOUNT_ALREADY_SET":
-                // A criança já está ligada — retoma a partir do estado real.
+                // The child is already connected — pick up from the real state.
                 Host.Backend.Retry();
                 break;
             default:
@@ -180,7 +180,7 @@ internal sealed class ChooseAccountScreen : ScreenView
         _connect.Text = _submitting ? T.Get("choose.connecting") : T.Get("choose.connect");
         _connect.Enabled = _selected is not null && !_submitting && _load == Load.Ready;
 
-        // Detalhe da lista: carregando, estado vazio ou nenhum dos dois.
+        // The list's detail: loading, the empty state, or neither.
         (_stateTitle.Text, _stateText.Text) = _load switch
         {
             Load.Loading => (T.Get("choose.loading"), string.Empty),
@@ -192,12 +192,12 @@ internal sealed class ChooseAccountScreen : ScreenView
         _warning.Text = T.Get("choose.adminWarning");
         _warning.Visible = selectedAdmin;
 
-        // A nota de falha de envio ganha da falha de atualização.
+        // A failed submission's note wins over a failed refresh.
         _note.Text = _submitErrorKey is { } key ? T.Get(key)
             : _refreshFailed ? T.Get("choose.refreshFailed") : string.Empty;
 
         var current = Host.Backend.CurrentUserSid;
-        // Atualiza cada linha no lugar.
+        // Updates each row in place.
         foreach (var row in Rows)
         {
             row.Selected = row.Sid == _selected;
@@ -219,7 +219,7 @@ internal sealed class ChooseAccountScreen : ScreenView
         y = PlaceText(_title, y, x, w) + S(4);
         y = PlaceText(_text, y, x, w) + S(16);
 
-        // Rodapé de baixo para cima: link, botões e nota de envio.
+        // Footer from the bottom up: link, buttons and the submission note.
         var later = _later.Preferred();
         _later.SetBounds((Width - later.Width) / 2, Height - Pad - later.Height, later.Width, later.Height);
 
@@ -238,8 +238,8 @@ internal sealed class ChooseAccountScreen : ScreenView
             bottom -= noteHeight + S(8);
         }
 
-        // Link de ajuda e aviso ganham lugar só quando o estado exige; do contrário a
-        // lista ocupa até o rodapé.
+        // The help link and the warning only take room when the state calls for them; otherwise the
+        // list runs down to the footer.
         var howToHeight = _howTo.Preferred().Height;
         _howTo.Visible = _load == Load.Ready;
         if (_howTo.Visible)
@@ -258,7 +258,7 @@ internal sealed class ChooseAccountScreen : ScreenView
         var hasGrid = _load == Load.Ready && _accounts.Count > 0;
         _list.Visible = hasGrid;
         _list.SetBounds(x, y, w, listBottom);
-        // Linhas mais estreitas quando não cabem, abrindo espaço para a barra de rolagem.
+        // Narrower rows when they do not fit, making room for the scroll bar.
         var totalHeight = Rows.Count * S(44)
             + Math.Max(0, Rows.Count - 1) * S(6);
         var rowWidth = totalHeight > listBottom
@@ -270,7 +270,7 @@ internal sealed class ChooseAccountScreen : ScreenView
             ry += S(44) + S(6);
         }
 
-        // Estado (carregando ou vazio): título e texto no topo da área da lista.
+        // State (loading or empty): title and text at the top of the list area.
         var mid = y;
         mid = PlaceText(_stateTitle, mid, x, w);
         PlaceText(_stateText, mid + S(4), x, w);
@@ -278,7 +278,7 @@ internal sealed class ChooseAccountScreen : ScreenView
         _dialog.SetBounds(0, 0, Width, Height);
         if (_dialog.Visible)
         {
-            // O diálogo cobre a tela inteira: nenhum conteúdo da tela de trás pode aparecer.
+            // The dialog covers the whole screen: nothing of the screen behind may show.
             foreach (Control child in Controls)
                 if (child != _dialog) child.Visible = false;
             _dialog.DoLayout();
@@ -319,8 +319,8 @@ internal sealed class ChooseAccountScreen : ScreenView
     }
 }
 
-/// Sobreposição que confirma deixar a escolha da conta para depois. Cobre a janela
-/// inteira com um fundo escurecido e um cartão centralizado.
+/// An overlay that confirms leaving the account choice for later. Covers the whole
+/// window with a dimmed background and a centred card.
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
 internal sealed class FinishLaterDialog : Control
 {
@@ -349,8 +349,8 @@ internal sealed class FinishLaterDialog : Control
 
     private int S(int px) => Theme.S(px, DeviceDpi);
 
-    /// Fotografa a tela de trás para servir de fundo escurecido enquanto o diálogo
-    /// está aberto.
+    /// Takes a picture of the screen behind to serve as the dimmed background while the dialog
+    /// is open.
     public void Open(Control behind)
     {
         _backdrop?.Dispose();

@@ -3,8 +3,8 @@ using ScreenTimeLimit.Core;
 
 namespace ScreenTimeLimit.Tray.Ui;
 
-/// Botão secundário — borda fina sobre superfície. Quando ocupado, mostra um arco
-/// giratório ao lado do texto.
+/// Secondary button — a thin border on the surface. While busy, it shows a spinning arc
+/// beside the text.
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
 internal sealed class SecondaryButton : UiControl
 {

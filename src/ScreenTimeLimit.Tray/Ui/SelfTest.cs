@@ -58,8 +58,8 @@ internal static class SelfTest
 
         pairing.CodeText = "K7P-4MX";
         await pairing.SubmitAsync();
-        // A valid code goes straight to choosing the Windows account (D58).
-        Check(await WaitFor("choose-account"), "the accepted code goes straight to 'Choose Windows account' (D58)");
+        // A valid code goes straight to choosing the Windows account.
+        Check(await WaitFor("choose-account"), "the accepted code goes straight to 'Choose Windows account'");
 
         var choose = (ChooseAccountScreen)form.Screen("choose-account");
         await choose.LoadAsync(manual: false);
@@ -100,7 +100,7 @@ internal static class SelfTest
         sim.Load("home-a");
         Check(form.CurrentScreenId == "home", "a paired, confirmed computer opens Home directly (no repeat confirmation)");
 
-        // D74: six accounts scroll; the last one is reachable.
+        // Six accounts scroll; the last one is reachable.
         sim.Load("choose-account-many");
         await choose.LoadAsync(manual: false);
         var last = choose.Rows.Last();
@@ -127,7 +127,7 @@ internal static class SelfTest
             && Descendants(choose).OfType<SecondaryButton>().Any(b => b.Visible && b.Text == "Refresh"),
             "a list that can't be read offers Refresh with 'Couldn't refresh accounts. Try again.'");
 
-        // D71: 'Set up Windows account later' on a paired, confirmed computer.
+        // 'Set up Windows account later' on a paired, confirmed computer.
         sim.Load("choose-account");
         Check(await WaitFor("choose-account"), "an unfinished account choice opens 'Choose Windows account'");
         await choose.LoadAsync(manual: false);

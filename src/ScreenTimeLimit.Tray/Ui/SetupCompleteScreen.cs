@@ -2,8 +2,8 @@ using ScreenTimeLimit.Core;
 
 namespace ScreenTimeLimit.Tray.Ui;
 
-/// Conclusão da configuração: resume criança, conta e computador e, quando a conta
-/// ainda não foi conectada, mostra a nota de etapa.
+/// Setup complete: sums up the child, the account and the computer and, while the account
+/// is not connected yet, shows the step note.
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
 internal sealed class SetupCompleteScreen : ScreenView
 {
