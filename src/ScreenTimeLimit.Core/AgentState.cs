@@ -33,8 +33,8 @@ public sealed class FileAgentStateStore : IAgentStateStore
         WriteIndented = true,
     };
 
-    private string _filePath;
-    private Action<string>? _harden;
+    private readonly string _filePath;
+    private readonly Action<string>? _harden;
 
     public FileAgentStateStore(string filePath, Action<string>? harden = null)
     {

@@ -8,7 +8,7 @@ namespace ScreenTimeLimit.Core;
 /// </summary>
 public sealed class CompositeInstallationTokenSource : IInstallationTokenSource
 {
-    private IInstallationTokenSource[] _sources;
+    private readonly IInstallationTokenSource[] _sources;
 
     public CompositeInstallationTokenSource(params IInstallationTokenSource[] sources)
     {

@@ -8,8 +8,8 @@ namespace ScreenTimeLimit.Core;
 /// </summary>
 public sealed class ConnectionCodeThrottle
 {
-    private int _maxAttempts;
-    private int _windowSeconds;
+    private readonly int _maxAttempts;
+    private readonly int _windowSeconds;
     private readonly List<DateTimeOffset> _attempts;
     public ConnectionCodeThrottle(int maxAttempts = 5, int windowSeconds = 600)
     {

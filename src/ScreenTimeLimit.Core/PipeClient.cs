@@ -10,9 +10,9 @@ public sealed class PipeClient
     private static readonly UTF8Encoding Utf8 = new(false);
     private static readonly TimeSpan Backoff = TimeSpan.FromSeconds(2);
 
-    private string _pipeName;
+    private readonly string _pipeName;
 
-    private string _serverName;
+    private readonly string _serverName;
 
     private readonly SemaphoreSlim _writeLock = new(1, 1);
     private readonly object _gate = new();

@@ -10,7 +10,7 @@ public static class UnlockText
     /// hyphen is inserted as soon as a fifth digit arrives.</summary>
     public static string FormatInput(string typed)
     {
-        var digits = new string((typed ?? string.Empty).Where(char.IsAsciiDigit).Take(8).ToArray());
+        var digits = new string((typed ?? string.Empty).Where(char.IsAsciiDigit).Take(ParentUnlockCode.Digits).ToArray());
         return digits.Length <= 4 ? digits : digits[..4] + "-" + digits[4..];
     }
 
