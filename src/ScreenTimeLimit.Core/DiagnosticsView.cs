@@ -32,7 +32,7 @@ public sealed record DiagnosticsView(
         };
 
         var problem = !serviceReachable
-            || state is not null && (UiRouter.NeedsAttention(state)
+            || state is null || (UiRouter.NeedsAttention(state)
                 || state.Server == LinkStatus.Down
                 || state.Internet == LinkStatus.Down
                 || state.LastErrorCode is not null

@@ -52,7 +52,10 @@ public sealed class EventQueue
         lock (_gate)
         {
             var current = ReadLines();
-            WriteLines(current.Skip(batch.Count).ToList());
+            // The cap may have dropped the oldest sent lines meanwhile: only those still at the head go.
+            var sent = batch.Count;
+            while (sent > 0 && !current.Take(sent).SequenceEqual(batch.Skip(batch.Count - sent))) sent--;
+            WriteLines(current.Skip(sent).ToList());
         }
     }
 

@@ -25,7 +25,11 @@ public sealed class TraySessions
 
     public void Forget(int sessionId)
     {
-        lock (_gate) _signals.Remove(sessionId);
+        lock (_gate)
+        {
+            _signals.Remove(sessionId);
+            _locked.Remove(sessionId);
+        }
     }
 
     /// The reading for the currently active session, or <see cref="SessionSignal.None"/>

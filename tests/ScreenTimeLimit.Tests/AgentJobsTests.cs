@@ -224,6 +224,7 @@ public sealed class AgentJobsTests
 
         Assert.Equal(("SERVER_UNREACHABLE", LinkStatus.Ok, LinkStatus.Down), (down.LastErrorCode, down.Internet, down.Server));
         Assert.Equal(Us.Get("diag.text.noServer"), DiagnosticsView.Build(Us, down, true).Text);
+        Assert.True(DiagnosticsView.Build(Us, null, true).HasProblem); // reached, but no state yet
         run.StopAgent();
         for (var waited = 0; run.AgentConnected && waited < 10_000; waited += 100) await Task.Delay(100);
         Assert.Equal(Us.Get("diag.value.notRunning"), DiagnosticsView.Build(Us, down, run.AgentConnected).Rows[0].Value);

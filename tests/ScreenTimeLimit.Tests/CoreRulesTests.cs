@@ -100,6 +100,26 @@ public sealed class CoreRulesTests : IDisposable
         Assert.Equal(["S-1-5-21-1-1002"], store.Load()!.AccountSubjects!.Keys);
     }
 
+    [Fact]
+    public async Task ALockLoopsLogins_CountAfterATrayReconnects_AndItsEventsOutliveTheCapWhileAFlushSends()
+    {
+        var trays = new TraySessions();
+        Assert.True(trays.Record(1, true, locked: false, T0));
+        trays.Forget(1);
+        Assert.True(trays.Record(1, true, locked: false, T0.AddMinutes(1)));
+
+        var queue = new EventQueue(Path.Combine(_dir, "events.ndjson"), cap: 3);
+        for (var i = 0; i < 3; i++) queue.Enqueue(new AgentEvent("SENT", T0.AddSeconds(i)));
+        await queue.FlushAsync((_, _) =>
+        {
+            queue.Enqueue(new AgentEvent("LOCK_LOOP", T0.AddMinutes(1)));
+            queue.Enqueue(new AgentEvent("LOCK_LOOP", T0.AddMinutes(2)));
+            return Task.CompletedTask;
+        }, CancellationToken.None);
+
+        Assert.Equal(["LOCK_LOOP", "LOCK_LOOP"], queue.Snapshot().Select(e => e.Kind));
+    }
+
     private static StateMessage State(PairingStatus pairing = PairingStatus.Paired, string reason = "") =>
         new("ALLOWED", reason, 600, 60, 3600, new AllowedHours("WINDOW", "08:00", "20:00"), null, "Europe/Berlin",
             false, false, true, T0, Pairing: pairing);
