@@ -8,6 +8,9 @@ namespace ScreenTimeLimit.Tray;
 public sealed class SessionMonitor : IDisposable
 {
     private readonly System.Threading.Timer _heartbeat;
+    // The heartbeat's read and send, and a switch's write and send, go one at a time, so a stale
+    // reading is never sent after a newer one.
+    private readonly object _gate = new();
     private bool _locked;
 
     public event Action<bool>? Changed;
@@ -16,7 +19,7 @@ public sealed class SessionMonitor : IDisposable
     {
         SystemEvents.SessionSwitch += OnSessionSwitch;
         _heartbeat = new System.Threading.Timer(
-            _ => Changed?.Invoke(_locked), null,
+            _ => { lock (_gate) Changed?.Invoke(_locked); }, null,
             TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10));
     }
 
@@ -27,12 +30,18 @@ public sealed class SessionMonitor : IDisposable
         switch (e.Reason)
         {
             case SessionSwitchReason.SessionLock:
-                _locked = true;
-                Changed?.Invoke(true);
+                lock (_gate)
+                {
+                    _locked = true;
+                    Changed?.Invoke(true);
+                }
                 break;
             case SessionSwitchReason.SessionUnlock:
-                _locked = false;
-                Changed?.Invoke(false);
+                lock (_gate)
+                {
+                    _locked = false;
+                    Changed?.Invoke(false);
+                }
                 break;
         }
     }

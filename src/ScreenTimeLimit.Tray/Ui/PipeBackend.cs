@@ -13,11 +13,15 @@ internal sealed class PipeBackend : IUiBackend
     private TaskCompletionSource<DiagnosticsReportMessage>? _pendingReport;
     private TaskCompletionSource<AccountsMessage>? _pendingAccounts;
     private TaskCompletionSource<ChooseAccountResultMessage>? _pendingChoose;
+    // Codes and account picks sent and not yet answered on this connection. The agent answers them in
+    // order, so an answer with more still to come is the late one to an attempt that timed out.
+    private int _connectsUnanswered;
+    private int _choicesUnanswered;
 
     public PipeBackend(PipeClient client)
     {
         _client = client;
-        _client.Connected += () => { _connected = true; _lastConnectedAt = DateTimeOffset.UtcNow; Changed?.Invoke(); };
+        _client.Connected += () => { _connected = true; _connectsUnanswered = _choicesUnanswered = 0; _lastConnectedAt = DateTimeOffset.UtcNow; Changed?.Invoke(); };
         _client.Disconnected += () => { if (_connected) _lastConnectedAt = DateTimeOffset.UtcNow; _connected = false; Changed?.Invoke(); };
         _client.Received += OnMessage;
     }
@@ -48,6 +52,7 @@ internal sealed class PipeBackend : IUiBackend
     {
         var tcs = new TaskCompletionSource<ConnectResultMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
         _pendingConnect = tcs;
+        Interlocked.Increment(ref _connectsUnanswered);
         await _client.SendAsync(new ConnectMessage(code));
         return await WithTimeout(tcs.Task, new ConnectResultMessage(false, "NETWORK_ERROR"));
     }
@@ -76,6 +81,7 @@ internal sealed class PipeBackend : IUiBackend
     {
         var tcs = new TaskCompletionSource<ChooseAccountResultMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
         _pendingChoose = tcs;
+        Interlocked.Increment(ref _choicesUnanswered);
         await _client.SendAsync(new ChooseAccountMessage(sid));
         return await WithTimeout(tcs.Task, new ChooseAccountResultMessage(false, "NETWORK_ERROR"));
     }
@@ -107,7 +113,7 @@ internal sealed class PipeBackend : IUiBackend
                 Changed?.Invoke();
                 break;
             case ConnectResultMessage cr:
-                _pendingConnect?.TrySetResult(cr);
+                if (Latest(ref _connectsUnanswered)) _pendingConnect?.TrySetResult(cr);
                 break;
             case DiagnosticsReportMessage dr:
                 _pendingReport?.TrySetResult(dr);
@@ -116,9 +122,16 @@ internal sealed class PipeBackend : IUiBackend
                 _pendingAccounts?.TrySetResult(am);
                 break;
             case ChooseAccountResultMessage cr:
-                _pendingChoose?.TrySetResult(cr);
+                if (Latest(ref _choicesUnanswered)) _pendingChoose?.TrySetResult(cr);
                 break;
         }
+    }
+
+    private static bool Latest(ref int unanswered)
+    {
+        if (Interlocked.Decrement(ref unanswered) > 0) return false;
+        unanswered = 0; // below zero when a request went out just before a reconnect reset the count
+        return true;
     }
 
     private static readonly TimeSpan ReplyTimeout = TimeSpan.FromSeconds(20);

@@ -113,6 +113,8 @@ internal static class SelfTest
         Check(choose.SelectedSid == last.Sid
             && Find<PrimaryButton>(b => b.Text == "Connect account").Enabled,
             "a scrolled-to account can be picked");
+        await choose.ConnectAsync();
+        Check(sim.State?.ChildAccountName == last.AccountName, "a picked account beyond the first three connects");
 
         // An empty list and the Refresh affordance.
         sim.Load("choose-account-empty");

@@ -30,6 +30,15 @@ internal sealed class SimBackend : IUiBackend
         new("S-1-5-21-77-77-77-1006", "Family", false),
     ];
 
+    // The many-accounts scenario offers three more; a pick from any scenario is named from this list.
+    static readonly AccountOption[] ManyAccounts =
+    [
+        .. SimAccounts,
+        new AccountOption("S-1-5-21-77-77-77-1007", "Maria", false),
+        new AccountOption("S-1-5-21-77-77-77-1008", "Konstantin Konstantinopolsky-Wolfeschlegelsteinhausen", true),
+        new AccountOption("S-1-5-21-77-77-77-1009", "Zoe", false),
+    ];
+
     readonly DateTimeOffset _now;
     string _scenario = "starting";
 
@@ -98,12 +107,7 @@ internal sealed class SimBackend : IUiBackend
         return _scenario switch
         {
             "choose-account-empty" => new AccountsMessage(true, []),
-            "choose-account-many" => new AccountsMessage(true, [
-                .. SimAccounts,
-                new AccountOption("S-1-5-21-77-77-77-1007", "Maria", false),
-                new AccountOption("S-1-5-21-77-77-77-1008", "Konstantin Konstantinopolsky-Wolfeschlegelsteinhausen", true),
-                new AccountOption("S-1-5-21-77-77-77-1009", "Zoe", false),
-            ]),
+            "choose-account-many" => new AccountsMessage(true, ManyAccounts),
             "choose-account-failed" => new AccountsMessage(false, []),
             _ => new AccountsMessage(true, SimAccounts),
         };
@@ -118,7 +122,7 @@ internal sealed class SimBackend : IUiBackend
             return new ChooseAccountResultMessage(false, "ACCOUNT_ASSIGNED", null);
         }
 
-        var name = SimAccounts.First(a => a.Sid == sid).Name;
+        var name = ManyAccounts.First(a => a.Sid == sid).Name;
         if (State is { } current)
         {
             State = current with { AccountChoicePending = false, ChildAccountName = name };
