@@ -143,7 +143,7 @@ public sealed class NamedPipeServer(AgentContext ctx, AgentEventBridge events, L
         {
             return new ConnectResultMessage(false, ex.Reason);
         }
-        catch (HttpRequestException ex)
+        catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException && !ct.IsCancellationRequested)
         {
             log.LogWarning("pairing from a code failed: {Message}", ex.Message);
             return new ConnectResultMessage(false, "NETWORK_ERROR");
@@ -167,7 +167,7 @@ public sealed class NamedPipeServer(AgentContext ctx, AgentEventBridge events, L
         {
             return new ChooseAccountResultMessage(false, ex.Reason);
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException && !ct.IsCancellationRequested)
         {
             return new ChooseAccountResultMessage(false, "NETWORK_ERROR");
         }
